@@ -1,0 +1,14 @@
+using System;
+
+namespace ObdeTra.Connector;
+
+internal sealed class ModuleConnectionOpenException : InvalidOperationException
+{
+    public ModuleConnectionOpenException(string message, string errorKind)
+        : base(message)
+    {
+        ErrorKind = errorKind;
+    }
+
+    internal string ErrorKind { get; }
+}

@@ -1,0 +1,12 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using ObdeTra.Connector.Payloads;
+
+namespace ObdeTra.Connector;
+
+internal sealed record PduApiCallResult(
+    uint Code,
+    string Hex,
+    string Name,
+    bool Succeeded,
+    string? Detail = null);

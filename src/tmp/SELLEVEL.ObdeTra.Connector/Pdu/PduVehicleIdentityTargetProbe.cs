@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+internal sealed record PduVehicleIdentityTargetProbe(
+    string DiagnosticAddress,
+    string Name,
+    uint RequestCanId,
+    string RequestCanIdHex,
+    uint ResponseCanId,
+    string ResponseCanIdHex,
+    string AddressSource,
+    PduApiCallResult CreateComLogicalLink,
+    uint? LogicalLinkHandle,
+    PduStatusProbe LinkStatusAfterCreate,
+    IReadOnlyList<PduComParamSetProbe> ComParamSets,
+    PduUniqueRespTableProbe? UniqueRespTable,
+    PduApiCallResult? LinkConnect,
+    PduStatusProbe? LinkStatusAfterConnect,
+    PduApiCallResult? StartCommunication,
+    uint? StartCommunicationHandle,
+    IReadOnlyList<PduEventProbe> StartCommunicationEvents,
+    PduStatusProbe StartCommunicationStatusAfterEvents,
+    IReadOnlyList<PduVehicleIdentityReadProbe> Reads,
+    bool ResponseReceived,
+    PduApiCallResult? CancelStartCommunication,
+    PduApiCallResult? LinkDisconnect,
+    PduStatusProbe? LinkStatusAfterDisconnect,
+    PduApiCallResult? DestroyComLogicalLink,
+    string Error);
