@@ -91,12 +91,12 @@ static partial class PduApiSessionProbe
 
         private void Initialize()
         {
-            var directory = Path.GetDirectoryName(aks.LibraryPath);
+            var directory = Path.GetDirectoryName(runtime.LibraryPath);
             if (!String.IsNullOrWhiteSpace(directory))
                 directorySet = SetDllDirectory(directory);
-            library = NativeLibrary.Load(aks.LibraryPath);
+            library = NativeLibrary.Load(runtime.LibraryPath);
             api = PduApiDelegates.Create(library);
-            catalog = MdfCatalog.Load(aks.ModuleDescriptionPath);
+            catalog = MdfCatalog.Load(runtime.ModuleDescriptionPath);
             construct = ToCallResult(
                 api.Construct(IntPtr.Zero, IntPtr.Zero));
             if (construct.Code == PduErrSharingViolation)
@@ -111,7 +111,7 @@ static partial class PduApiSessionProbe
             constructed = true;
             PduModuleAuditIdentity? selectedIdentity = null;
             var connection = FindFirstModuleForTransport(
-                api, catalog, null, akt, out getModuleIds,
+                api, catalog, null, selection, out getModuleIds,
                 identity => selectedIdentity = identity);
             if (connection == null) throw new InvalidOperationException(
                 "No matching D-PDU adapter was found.");
@@ -126,7 +126,7 @@ static partial class PduApiSessionProbe
             TransportResolution = ResolveTransportResolution(catalog, moduleTypeId);
             if (selectedIdentity != null) OpenedAuditIdentity =
                 ConnectorVciAuditState.Opened(
-                    aks, akt, selectedIdentity, DateTimeOffset.UtcNow);
+                    runtime, selection, selectedIdentity, DateTimeOffset.UtcNow);
         }
 
         private static SharedSessionTransportResolution ResolveTransportResolution(
@@ -148,11 +148,11 @@ static partial class PduApiSessionProbe
 
             return new SharedSessionTransportResolution(
                 CanResolve(
-                    new PduTransportProfile("uds_can", null, null),
-                    new PduTransportProfile("uds_can", "low-speed fault-tolerant CAN", "ISO 11898-3")),
-                CanResolve(new PduTransportProfile("doip", null, null)),
-                CanResolve(new PduTransportProfile("kwp2000_can_tp20", null, null)),
-                CanResolve(new PduTransportProfile("kwp2000_kline", null, null)));
+                    ResolveBuiltInProfile("uds_can", null, null),
+                    ResolveBuiltInProfile("uds_can", "low-speed fault-tolerant CAN", "ISO 11898-3")),
+                CanResolve(ResolveBuiltInProfile("doip", null, null)),
+                CanResolve(ResolveBuiltInProfile("kwp2000_can_tp20", null, null)),
+                CanResolve(ResolveBuiltInProfile("kwp2000_kline", null, null)));
         }
 
         private static bool SameModuleRoute(

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Text.Json;
 using Microsoft.AspNetCore.Mvc;
-using ObdeTra.Connector.Payloads;
 using ObdeTra.Connector.Services;
 
 namespace ObdeTra.Connector.Controllers;

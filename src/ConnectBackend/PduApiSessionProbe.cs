@@ -3,20 +3,15 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using VdConnectBackend;
 
-namespace VdConnectBackend;
-
 internal static partial class PduApiSessionProbe
 {
-    private readonly partial struct PduExpectedResponseSpec : IEquatable<PduExpectedResponseSpec>
+    private readonly partial record struct PduExpectedResponseSpec : IEquatable<PduExpectedResponseSpec>
     {
-        public override bool Equals(object? obj) =>
-            obj is PduExpectedResponseSpec other && Equals(other);
-
         public bool Equals(PduExpectedResponseSpec other) =>
-            EqualityComparer<uint>.Default.Equals(alm, other.alm)
-            && EqualityComparer<uint>.Default.Equals(aln, other.aln)
-            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(alo, other.alo)
-            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(alp, other.alp);
+            EqualityComparer<uint>.Default.Equals(ResponseType, other.ResponseType)
+            && EqualityComparer<uint>.Default.Equals(AcceptanceId, other.AcceptanceId)
+            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(Mask, other.Mask)
+            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(Pattern, other.Pattern);
 
         public void Deconstruct(
             out uint ResponseType,

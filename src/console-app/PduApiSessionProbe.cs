@@ -104,7 +104,7 @@ internal static partial class PduApiSessionProbe
                                && destruct?.Succeeded is true;
             var succeeded = error is null && cleaned && finalCleaned;
             var trace = new VdcorePduExecutionTrace(
-                link.Started, DateTimeOffset.Now, aks.ShortName, aks.LibraryPath,
+                link.Started, DateTimeOffset.Now, runtime.ShortName, runtime.LibraryPath,
                 library != 0, construct, getModuleIds, moduleType,
                 moduleConnected ? module : null, link.Profile,
                 link.Template?.ShortName, link.Resource, moduleConnect,
@@ -120,11 +120,11 @@ internal static partial class PduApiSessionProbe
                 succeeded
                     ? retained ? "Module link closed; the shared adapter remains in use." : "Module connection closed through D-PDU."
                     : error ?? "Native cleanup did not complete successfully.",
-                link.Session.Id, link.Session.Id, aks.ShortName, null, [],
+                link.Session.Id, link.Session.Id, runtime.ShortName, null, [],
                 null, trace,
                 succeeded ? null : error ?? "Native cleanup did not complete successfully."));
             _ = Task.Delay(TimeSpan.FromMinutes(2)).ContinueWith(_ =>
-                ModuleConnectionSession.Sessions.TryRemove(link.Session.Id, out _),
+                ModuleConnectionSession.Sessions.TryRemove(link.Session.Id, out var _),
                 TaskScheduler.Default);
         }
 

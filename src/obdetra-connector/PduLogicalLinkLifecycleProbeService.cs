@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using obdetra_connector;
 
 internal sealed record PduLogicalLinkLifecycleProbe(
     [property: JsonPropertyName("resource")] PduResourceProbe Resource,

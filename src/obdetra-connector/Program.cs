@@ -10,7 +10,6 @@ using System.Text.Json.Nodes;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Microsoft.AspNetCore.Cors.Infrastructure;
-using ObdeTra.Connector.VDCore;
 
 internal sealed class ConnectorRelay : IAsyncDisposable
 {
@@ -507,7 +506,7 @@ internal sealed class ConnectorRelay : IAsyncDisposable
                     }
 
                     break;
-                case ConnectorRelayAction.Exchange:
+                case ConnectorRelayAction.ModuleExchange:
                 case ConnectorRelayAction.ModuleClose:
                     if (!modules.ContainsKey(route.ResourceId))
                     {

@@ -173,15 +173,15 @@ internal static partial class PduApiSessionProbe
             return
             [
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 0,
-                    MaxResponses: 1,
-                    RequestId: Enumerable.Repeat((byte)0xFF, prefixLength).ToArray(),
-                    ExpectedPositive: positiveRequestId),
+                    ResponseType: 0,
+                    AcceptanceId: 1,
+                    Mask: Enumerable.Repeat((byte)0xFF, prefixLength).ToArray(),
+                    Pattern: positiveRequestId),
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 1,
-                    MaxResponses: 2,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x7F, requestBytes[0]])
+                    ResponseType: 1,
+                    AcceptanceId: 2,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x7F, requestBytes[0]])
             ];
         }
 
@@ -190,15 +190,15 @@ internal static partial class PduApiSessionProbe
             return
             [
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 0,
-                    MaxResponses: 1,
-                    RequestId: [0xFF, 0xFF, 0xFF],
-                    ExpectedPositive: [0x62, requestBytes[1], requestBytes[2]]),
+                    ResponseType: 0,
+                    AcceptanceId: 1,
+                    Mask: [0xFF, 0xFF, 0xFF],
+                    Pattern: [0x62, requestBytes[1], requestBytes[2]]),
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 1,
-                    MaxResponses: 2,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x7F, 0x22])
+                    ResponseType: 1,
+                    AcceptanceId: 2,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x7F, 0x22])
             ];
         }
 
@@ -207,15 +207,15 @@ internal static partial class PduApiSessionProbe
             return
             [
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 0,
-                    MaxResponses: 1,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x50, requestBytes[1]]),
+                    ResponseType: 0,
+                    AcceptanceId: 1,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x50, requestBytes[1]]),
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 1,
-                    MaxResponses: 2,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x7F, 0x10])
+                    ResponseType: 1,
+                    AcceptanceId: 2,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x7F, 0x10])
             ];
         }
 
@@ -224,15 +224,15 @@ internal static partial class PduApiSessionProbe
             return
             [
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 0,
-                    MaxResponses: 1,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x59, requestBytes[1]]),
+                    ResponseType: 0,
+                    AcceptanceId: 1,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x59, requestBytes[1]]),
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 1,
-                    MaxResponses: 2,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x7F, 0x19])
+                    ResponseType: 1,
+                    AcceptanceId: 2,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x7F, 0x19])
             ];
         }
 
@@ -244,30 +244,30 @@ internal static partial class PduApiSessionProbe
                 return
                 [
                     new PduExpectedResponseSpec(
-                        ResponseIndex: 0,
-                        MaxResponses: 1,
-                        RequestId: [0xFF, 0xFF],
-                        ExpectedPositive: [positive, requestBytes[1]]),
+                        ResponseType: 0,
+                        AcceptanceId: 1,
+                        Mask: [0xFF, 0xFF],
+                        Pattern: [positive, requestBytes[1]]),
                     new PduExpectedResponseSpec(
-                        ResponseIndex: 1,
-                        MaxResponses: 2,
-                        RequestId: [0xFF, 0xFF],
-                        ExpectedPositive: [0x7F, requestBytes[0]])
+                        ResponseType: 1,
+                        AcceptanceId: 2,
+                        Mask: [0xFF, 0xFF],
+                        Pattern: [0x7F, requestBytes[0]])
                 ];
             }
 
             return
             [
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 0,
-                    MaxResponses: 1,
-                    RequestId: [0xFF],
-                    ExpectedPositive: [positive]),
+                    ResponseType: 0,
+                    AcceptanceId: 1,
+                    Mask: [0xFF],
+                    Pattern: [positive]),
                 new PduExpectedResponseSpec(
-                    ResponseIndex: 1,
-                    MaxResponses: 2,
-                    RequestId: [0xFF, 0xFF],
-                    ExpectedPositive: [0x7F, requestBytes[0]])
+                    ResponseType: 1,
+                    AcceptanceId: 2,
+                    Mask: [0xFF, 0xFF],
+                    Pattern: [0x7F, requestBytes[0]])
             ];
         }
 

@@ -104,16 +104,4 @@ public static class ConnectorModuleUdsContract
     }
 }
 }
-internal enum ConnectorRelayAction
-{
-    Passive,
-    Selection,
-    Execute,
-    AdapterOpen,
-    AdapterClose,
-    ModuleOpen,
-    Exchange,
-    ModuleClose,
-    Context
-};
 internal static class ThisAssembly { public const string Version = "0.1.2"; }

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Vd.Console.Native;
 
 sealed record ConnectorVciAuditOpenedAdapter(
     DateTimeOffset OpenedAt,

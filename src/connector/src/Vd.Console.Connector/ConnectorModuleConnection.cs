@@ -4,7 +4,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using static Microsoft.AspNetCore.Http.Results;
 using ObdeTra.Protocol;
-using Vd.Console.Native;
 
 static class ModuleConnectionEndpoints
 {

@@ -1,4 +1,3 @@
-using ObdeTra.Display;
 
 namespace ObdeTra.Touch;
 
