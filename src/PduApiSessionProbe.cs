@@ -92,7 +92,7 @@ static partial class PduApiSessionProbe
         private void Initialize()
         {
             var directory = Path.GetDirectoryName(runtime.LibraryPath);
-            if (!String.IsNullOrWhiteSpace(directory))
+            if (OperatingSystem.IsWindows() && !String.IsNullOrWhiteSpace(directory))
                 directorySet = SetDllDirectory(directory);
             library = NativeLibrary.Load(runtime.LibraryPath);
             api = PduApiDelegates.Create(library);

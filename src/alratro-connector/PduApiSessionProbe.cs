@@ -518,7 +518,7 @@ internal static partial class PduApiSessionProbe
         try
         {
             var directory = Path.GetDirectoryName(runtime.LibraryPath);
-            if (!string.IsNullOrWhiteSpace(directory))
+            if (OperatingSystem.IsWindows() && !string.IsNullOrWhiteSpace(directory))
             {
                 dllDirectorySet = SetDllDirectory(directory);
             }

@@ -87,7 +87,7 @@ internal sealed class ConnectorRelay : IAsyncDisposable
                 return Results.Json(new { status = closing ? "cleanup-pending" : "ready", holderSeconds = 60 });
             }
         });
-        group.MapPost("/api/v1/relay/dispatch", DispatchHttpAsync);
+        group.MapPost("/api/v1/relay/dispatch", (Func<HttpContext, Task<IResult>>)DispatchHttpAsync);
         group.MapPost("/api/v1/relay/cancel/{id}", (string id, HttpContext context) =>
         {
             if (!Authorized(context))
@@ -147,7 +147,8 @@ internal sealed class ConnectorRelay : IAsyncDisposable
                 return Results.BadRequest(new { message = "Invalid public session key." });
             }
 
-            return Results.Json(contexts.Read(key));
+            var (revision, data) = contexts.Read(key);
+            return Results.Json(new { revision, data });
         });
         group.MapPut("/api/v1/relay/context/{key}", async (string key, HttpContext context) =>
         {
