@@ -10,6 +10,7 @@
  * Device state can be overridden at PDUConstruct time:
  *   PDU_STAND_IN_VBATT_MV   battery voltage in millivolts (default 12600)
  *   PDU_STAND_IN_IGNITION   ignition sense: 1/on/true, 0/off/false or any number (default 1)
+ *   PDU_STAND_IN_TRACE      a file that gets one line per lifecycle call and its result
  * With ignition off the stand-in ECU is asleep and never answers (RX timeout).
  *
  * Build: bash stubs/build.sh  ->  stubs/build/libpdu_stand_in.so (gcc, cdecl, LP64).
@@ -17,6 +18,7 @@
  */
 #include <pthread.h>
 #include <stdint.h>
+#include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
 #include <strings.h>
@@ -479,6 +481,13 @@ static u32 env_u32(const char *name, u32 fallback) {
 }
 
 #define LOCKED(expr) do { pthread_mutex_lock(&g_lock); u32 rc_ = (expr); pthread_mutex_unlock(&g_lock); return rc_; } while (0)
+static void trace(const char *call, u32 rc) {
+    const char *path = getenv("PDU_STAND_IN_TRACE");
+    FILE *f = path && *path ? fopen(path, "a") : NULL;
+    if (f) { fprintf(f, "%s 0x%X\n", call, rc); fclose(f); }
+}
+#define TRACED(call, expr) do { pthread_mutex_lock(&g_lock); u32 rc_ = (expr); trace(call, rc_); \
+    pthread_mutex_unlock(&g_lock); return rc_; } while (0)
 
 /* ---- API: construction and module ------------------------------------------------ */
 static u32 construct(void) {
@@ -492,7 +501,7 @@ static u32 construct(void) {
     g.constructed = 1;
     return OK;
 }
-API u32 PDUConstruct(char *option, void *tag) { (void)option; (void)tag; LOCKED(construct()); }
+API u32 PDUConstruct(char *option, void *tag) { (void)option; (void)tag; TRACED("PDUConstruct", construct()); }
 
 static u32 destruct(void) {
     if (!g.constructed) return E_NOT_CONSTRUCTED;
@@ -501,7 +510,7 @@ static u32 destruct(void) {
     g.constructed = 0;
     return OK;
 }
-API u32 PDUDestruct(void) { LOCKED(destruct()); }
+API u32 PDUDestruct(void) { TRACED("PDUDestruct", destruct()); }
 
 static u32 get_module_ids(module_item **out) {
     if (!g.constructed) return E_NOT_CONSTRUCTED;
@@ -527,7 +536,7 @@ static u32 module_connect(u32 module) {
     g.module_connected = 1;
     return OK;
 }
-API u32 PDUModuleConnect(u32 module) { LOCKED(module_connect(module)); }
+API u32 PDUModuleConnect(u32 module) { TRACED("PDUModuleConnect", module_connect(module)); }
 
 static u32 module_disconnect(u32 module) {
     u32 err = check_module(module);
@@ -536,7 +545,7 @@ static u32 module_disconnect(u32 module) {
     g.module_connected = 0;
     return OK;
 }
-API u32 PDUModuleDisconnect(u32 module) { LOCKED(module_disconnect(module)); }
+API u32 PDUModuleDisconnect(u32 module) { TRACED("PDUModuleDisconnect", module_disconnect(module)); }
 
 static u32 get_status(u32 module, u32 link, u32 cop, u32 *status, u32 *ts, u32 *extra) {
     if (!g.constructed) return E_NOT_CONSTRUCTED;
@@ -659,7 +668,7 @@ static u32 destroy_link(u32 module, u32 handle) {
     link_destroy(l);
     return OK;
 }
-API u32 PDUDestroyComLogicalLink(u32 module, u32 handle) { LOCKED(destroy_link(module, handle)); }
+API u32 PDUDestroyComLogicalLink(u32 module, u32 handle) { TRACED("PDUDestroyComLogicalLink", destroy_link(module, handle)); }
 
 static u32 connect_link(u32 module, u32 handle) {
     link_t *l;
@@ -669,7 +678,7 @@ static u32 connect_link(u32 module, u32 handle) {
     l->status = CLLST_ONLINE;
     return OK;
 }
-API u32 PDUConnect(u32 module, u32 handle) { LOCKED(connect_link(module, handle)); }
+API u32 PDUConnect(u32 module, u32 handle) { TRACED("PDUConnect", connect_link(module, handle)); }
 
 static u32 disconnect_link(u32 module, u32 handle) {
     link_t *l;
@@ -680,7 +689,7 @@ static u32 disconnect_link(u32 module, u32 handle) {
     l->status = CLLST_OFFLINE;
     return OK;
 }
-API u32 PDUDisconnect(u32 module, u32 handle) { LOCKED(disconnect_link(module, handle)); }
+API u32 PDUDisconnect(u32 module, u32 handle) { TRACED("PDUDisconnect", disconnect_link(module, handle)); }
 
 /* ---- API: ComParams and the unique response id table ------------------------------ */
 static u32 get_com_param(u32 module, u32 link, u32 id, param_item **out) {
