@@ -45,9 +45,9 @@ public sealed class RelayCleanupTests(SharedConnector shared)
     {
         var (key, adapter, module) = await OpenThroughRelayAsync(connector);
         var slow = RelayTests.DispatchAsync(connector, key, ConnectorProcess.NewId(), "POST", $"/api/v1/module/{module}/exchange", new { sequence = 1, requestHex = "31010203" });
-        await Task.Delay(300);
+        await Task.Delay(500);
         var disconnect = connector.SendAsync(HttpMethod.Post, "/api/v1/relay/disconnect", headers: key);
-        await Task.Delay(300);
+        await Task.Delay(200);
         var held = await RelayTests.DispatchAsync(connector, key, ConnectorProcess.NewId(), "GET", "/api/v1/hello");
         Assert.Equal(409, held.Frame.GetProperty("status").GetInt32());
         Assert.Equal("Connector is finishing relay cleanup.", held.Body.GetProperty("code").GetString());
