@@ -186,19 +186,21 @@ internal sealed class ConnectorInventory
                 : Path.GetFullPath(Path.Combine(folder, Uri.UnescapeDataString(uri)))
             : "";
         var library = FilePath("LIBRARY_FILE");
+        var module = FilePath("MODULE_DESCRIPTION_FILE");
+        var cable = FilePath("CABLE_DESCRIPTION_FILE");
         var exists = File.Exists(library);
         return new PduRuntime(
             Text("SHORT_NAME"),
             Text("DESCRIPTION"),
             Text("SUPPLIER_NAME"),
             library,
-            FilePath("MODULE_DESCRIPTION_FILE"),
-            FilePath("CABLE_DESCRIPTION_FILE"),
+            module,
+            cable,
             exists,
             exists ? FileVersionInfo.GetVersionInfo(library).FileVersion ?? "" : "",
             source,
-            ReadModuleDescription(FilePath("MODULE_DESCRIPTION_FILE")),
-            ReadCableDescription(FilePath("CABLE_DESCRIPTION_FILE")),
+            ReadModuleDescription(module),
+            ReadCableDescription(cable),
             ProbeLoad(library));
     }
 
