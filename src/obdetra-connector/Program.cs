@@ -26,6 +26,7 @@ internal sealed class ConnectorRelay : IAsyncDisposable
     private readonly string connectionId = Guid.NewGuid().ToString("N");
     private readonly Dictionary<string, Work> running = new(StringComparer.Ordinal);
     private readonly Dictionary<string, byte[]> seen = new(StringComparer.Ordinal);
+    private readonly Queue<string> seenOrder = [];
     private readonly Dictionary<string, ConnectorRelayReply> receipts = new(StringComparer.Ordinal);
     private readonly Queue<string> receiptOrder = [];
     private readonly Queue<CleanupReceipt> cleanupReceipts = [];
@@ -365,12 +366,18 @@ internal sealed class ConnectorRelay : IAsyncDisposable
                     return Frame(id, ConnectorRelayReply.Error(409, "Connector is finishing relay cleanup."));
                 }
 
+                while (seen.Count >= 65536 && seenOrder.TryPeek(out var oldest) && !running.ContainsKey(oldest))
+                {
+                    seen.Remove(seenOrder.Dequeue());
+                }
+
                 if (seen.Count >= 65536 || running.Count >= 64)
                 {
                     return Frame(id, ConnectorRelayReply.Error(429, "Connector relay request capacity has been reached."));
                 }
 
                 seen.Add(id, fingerprint);
+                seenOrder.Enqueue(id);
                 started = new Work(route, body);
                 running.Add(id, started);
                 leased = true;
@@ -390,6 +397,7 @@ internal sealed class ConnectorRelay : IAsyncDisposable
     private async Task RunRequestAsync(string id, Work work)
     {
         var acquired = false;
+        var reserved = false;
         var dispatched = false;
         ConnectorRelayReply reply;
         try
@@ -403,6 +411,7 @@ internal sealed class ConnectorRelay : IAsyncDisposable
             }
             else
             {
+                reserved = true;
                 work.Cancellation.Token.ThrowIfCancellationRequested();
                 dispatched = true;
                 reply = await dispatcher.DispatchAsync(
@@ -431,7 +440,11 @@ internal sealed class ConnectorRelay : IAsyncDisposable
             }
         }
 
-        CompleteResource(work.Route, work.Body, reply);
+        if (reserved)
+        {
+            CompleteResource(work.Route, work.Body, reply);
+        }
+
         lock (gate)
         {
             receipts[id] = reply;

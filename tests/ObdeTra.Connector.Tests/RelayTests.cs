@@ -86,6 +86,26 @@ public sealed class RelayTests(SharedConnector shared)
         Assert.Equal("The module connection belongs to another transport owner.", exchange.Body.GetProperty("code").GetString());
         var close = await DispatchAsync(connector, key, ConnectorProcess.NewId(), "DELETE", $"/api/v1/adapter-sessions/{ConnectorProcess.NewId()}");
         Assert.Equal(409, close.Frame.GetProperty("status").GetInt32());
+
+        var adapter = ConnectorProcess.NewId();
+        var opens = await Task.WhenAll(
+            DispatchAsync(connector, key, ConnectorProcess.NewId(), "POST", $"/api/v1/adapter-sessions/{adapter}"),
+            DispatchAsync(connector, key, ConnectorProcess.NewId(), "POST", $"/api/v1/adapter-sessions/{adapter}"));
+        Assert.Equal([200, 409], opens.Select(open => open.Frame.GetProperty("status").GetInt32()).Order());
+        var owned = await DispatchAsync(connector, key, ConnectorProcess.NewId(), "DELETE", $"/api/v1/adapter-sessions/{adapter}");
+        Assert.Equal(200, owned.Frame.GetProperty("status").GetInt32());
+    }
+
+    [Fact]
+    public async Task SeenRequestIdsMakeRoomForNewOnes()
+    {
+        await using var own = await ConnectorProcess.StartAsync();
+        var key = await PairAsync(own);
+        var module = ConnectorProcess.NewId();
+        for (var batch = 0; batch < 65536 / 256; batch++)
+            await Task.WhenAll(Enumerable.Range(0, 256).Select(_ => DispatchAsync(own, key, ConnectorProcess.NewId(), "POST", $"/api/v1/module/{module}/close")));
+        var hello = await DispatchAsync(own, key, ConnectorProcess.NewId(), "GET", "/api/v1/hello");
+        Assert.Equal(200, hello.Frame.GetProperty("status").GetInt32());
     }
 
     [Fact]
