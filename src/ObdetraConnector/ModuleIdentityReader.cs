@@ -1,6 +1,6 @@
 using System.Buffers.Binary;
 
-namespace ObdetraConnector;
+namespace ObdeTraConnector;
 
 internal sealed record PduGatewayInstallationListProbe(
     string SourceDid,
