@@ -1,469 +1,708 @@
+using System.Collections.Concurrent;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-static partial class PduApiSessionProbe
+internal static partial class PduApiSessionProbe
 {
+    private static readonly object AdapterGate = new();
+    private static readonly SemaphoreSlim SessionLock = new(1, 1);
+
+    private static VehicleMonitor BuildVehicleMonitor(
+        string status,
+        string source,
+        VehiclePduStatus pduStatus,
+        VehicleVoltage voltage,
+        VehicleIgnition ignition,
+        string error)
+    {
+        return new VehicleMonitor(
+            DateTimeOffset.Now,
+            status,
+            source,
+            pduStatus,
+            voltage,
+            ignition,
+            null,
+            error);
+    }
+
+    private static VehiclePduStatus BuildVehiclePduStatus(PduStatusProbe statusProbe)
+    {
+        return new VehiclePduStatus(
+            statusProbe.Call.Name,
+            statusProbe.StatusCode,
+            statusProbe.StatusName,
+            statusProbe.Timestamp,
+            statusProbe.ExtraInfo);
+    }
+
+    private static VehicleVoltage? ReadBatteryVoltage(PduApiDelegates api, uint moduleHandle, string source)
+    {
+        var dataPtr = IntPtr.Zero;
+        try
+        {
+            var call = ToCallResult(api.IoCtl(moduleHandle, PduHandleUndefined, 5, IntPtr.Zero, out dataPtr));
+            if (!call.Succeeded || dataPtr == IntPtr.Zero)
+            {
+                return null;
+            }
+
+            var item = Marshal.PtrToStructure<PduDataItemNative>(dataPtr);
+            if (item.ItemType != PduItemIoUnum32 || item.Data == 0)
+            {
+                return null;
+            }
+
+            var raw = unchecked((uint)Marshal.ReadInt32(item.Data));
+            var normalized = NormalizeVoltageExtraInfo(raw);
+            if (normalized is null)
+            {
+                return null;
+            }
+
+            return new VehicleVoltage(normalized.Value, "V", raw, source, call.Name, null);
+        }
+        finally
+        {
+            if (dataPtr != IntPtr.Zero)
+            {
+                api.DestroyItem(dataPtr);
+            }
+        }
+    }
+
+    private static VehicleIgnition ReadIgnitionSenseState(PduApiDelegates api, uint moduleHandle, string source)
+    {
+        var inputDataPtr = IntPtr.Zero;
+        var outputDataPtr = IntPtr.Zero;
+        var dataPtr = IntPtr.Zero;
+        try
+        {
+            dataPtr = Marshal.AllocHGlobal(Marshal.SizeOf<uint>());
+            Marshal.WriteInt32(dataPtr, 0);
+            inputDataPtr = Marshal.AllocHGlobal(Marshal.SizeOf<PduDataItemNative>());
+            Marshal.StructureToPtr(new PduDataItemNative(PduItemIoUnum32, dataPtr), inputDataPtr, false);
+
+            var call = ToCallResult(api.IoCtl(moduleHandle, PduHandleUndefined, PduIoCtlReadIgnitionSenseState, inputDataPtr, out outputDataPtr));
+            if (!call.Succeeded)
+            {
+                return UnknownIgnition(source, call.Name);
+            }
+
+            if (outputDataPtr == IntPtr.Zero)
+            {
+                return UnknownIgnition(source, "PDU_IOCTL_NO_OUTPUT");
+            }
+
+            var item = Marshal.PtrToStructure<PduDataItemNative>(outputDataPtr);
+            if (item.ItemType != PduItemIoUnum32 || item.Data == 0)
+            {
+                return UnknownIgnition(source, $"PDU_IOCTL_UNEXPECTED_ITEM_{item.ItemType}");
+            }
+
+            var raw = unchecked((uint)Marshal.ReadInt32(item.Data));
+            var isOn = raw switch
+            {
+                0 => (bool?)false,
+                1 => true,
+                _ => null,
+            };
+            var state = raw switch
+            {
+                0 => "off",
+                1 => "on",
+                _ => "unknown",
+            };
+            return new VehicleIgnition(isOn, state, raw, source, call.Name, null);
+        }
+        finally
+        {
+            if (outputDataPtr != IntPtr.Zero)
+            {
+                api.DestroyItem(outputDataPtr);
+            }
+
+            if (inputDataPtr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(inputDataPtr);
+            }
+
+            if (dataPtr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(dataPtr);
+            }
+        }
+    }
+
+    private static VehicleIgnition UnknownIgnition(string source, string statusName)
+    {
+        return new VehicleIgnition(null, "unknown", PduHandleUndefined, source, statusName, null);
+    }
+
+    private static VehicleVoltage? BuildVehicleVoltage(PduStatusProbe statusProbe, string source)
+    {
+        var normalized = NormalizeVoltageExtraInfo(statusProbe.ExtraInfo);
+        if (normalized is null)
+        {
+            return null;
+        }
+
+        return new VehicleVoltage(
+            normalized.Value,
+            "V",
+            statusProbe.ExtraInfo,
+            source,
+            statusProbe.StatusName,
+            statusProbe.Timestamp);
+    }
+
+    private static decimal? NormalizeVoltageExtraInfo(uint raw)
+    {
+        if (raw is >= 5000 and <= 30000)
+        {
+            return Math.Round(raw / 1000m, 1);
+        }
+
+        if (raw is >= 500 and <= 3000)
+        {
+            return Math.Round(raw / 100m, 1);
+        }
+
+        if (raw is >= 50 and <= 300)
+        {
+            return Math.Round(raw / 10m, 1);
+        }
+
+        if (raw is >= 5 and <= 30)
+        {
+            return raw;
+        }
+
+        return null;
+    }
+
+    private static PduModuleDataNative? FindFirstModuleForTransport(
+        PduApiDelegates api,
+        MdfCatalog catalog,
+        PduTransportProfile transportProfile,
+        ActiveVciSelectionStatus activeVci,
+        out PduApiCallResult getModuleIds,
+        Action<PduModuleAuditIdentity>? observeSelection = null)
+    {
+        PduModuleDataNative Selected(PduModuleDataNative item)
+        {
+        observeSelection?.Invoke(new PduModuleAuditIdentity(
+            item.ModuleTypeId,
+            catalog.GetModuleTypeName(item.ModuleTypeId),
+            item.ModuleHandle,
+            ReadAnsi(item.VendorModuleName),
+            ReadAnsi(item.VendorAdditionalInfo)));
+            return item;
+        }
+        var idsPtr = IntPtr.Zero;
+        getModuleIds = ToCallResult(api.GetModuleIds(out idsPtr));
+        if (!getModuleIds.Succeeded || idsPtr == IntPtr.Zero)
+        {
+            return null;
+        }
+
+        try
+        {
+            var ids = Marshal.PtrToStructure<PduModuleItemNative>(idsPtr);
+            var moduleSize = Marshal.SizeOf<PduModuleDataNative>();
+            PduModuleDataNative? firstVci = null;
+            var manualSelection = HasManualVciSelection(activeVci);
+            for (var index = 0; index < (int)ids.NumEntries; index++)
+            {
+                var current = Marshal.PtrToStructure<PduModuleDataNative>(
+                    IntPtr.Add(ids.ModuleData, index * moduleSize));
+
+                var typeName = catalog.GetModuleTypeName(current.ModuleTypeId);
+                bool supported;
+                if (transportProfile is null)
+                {
+                    supported = catalog.GetProbeResources(current.ModuleTypeId).Count > 0 &&
+                                (IsVas6154Module(typeName) ||
+                                manualSelection);
+                }
+                else if (PduApiTransportProfiles.IsDoIp(transportProfile))
+                {
+                    supported = catalog.ModuleSupportsTransport(current.ModuleTypeId, transportProfile);
+                }
+                else
+                {
+                    supported = IsVas6154Module(typeName) &&
+                                catalog.ModuleSupportsTransport(current.ModuleTypeId, transportProfile);
+                }
+
+                if (!supported)
+                {
+                    continue;
+                }
+
+                if (!manualSelection)
+                {
+                    return Selected(current);
+                }
+
+                if (ModuleMatchesActiveVci(current, typeName, activeVci))
+                {
+                    return Selected(current);
+                }
+
+                firstVci ??= current;
+            }
+
+            return manualSelection ? null : firstVci;
+        }
+        finally
+        {
+            api.DestroyItem(idsPtr);
+        }
+    }
+
+    private static PduModuleDataNative? FindFirstVas6154Module(
+        PduApiDelegates api,
+        MdfCatalog catalog,
+        ActiveVciSelectionStatus activeVci,
+        out PduApiCallResult getModuleIds)
+    {
+        return FindFirstModuleForTransport(
+            api,
+            catalog,
+            new PduTransportProfile(
+                "iso14229_can",
+                "can",
+                "ISO 14229",
+                "ISO 11898-2",
+                "high-speed CAN",
+                "obd_6_14",
+                false),
+            activeVci,
+            out getModuleIds);
+    }
+
+    private static bool IsVas6154Module(string? moduleTypeName)
+    {
+        return !string.IsNullOrWhiteSpace(moduleTypeName) &&
+               moduleTypeName.Contains("VAS6154", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static PduStatusProbe ProbeModuleStatus(PduApiDelegates api, uint moduleHandle)
+    {
+        var call = ToCallResult(api.GetStatus(
+            moduleHandle,
+            PduHandleUndefined,
+            PduHandleUndefined,
+            out var statusCode,
+            out var timestamp,
+            out var extraInfo));
+
+        return new PduStatusProbe(
+            call,
+            statusCode,
+            PduStatusName(statusCode),
+            timestamp,
+            extraInfo);
+    }
+
+    private static PduStatusProbe ProbeLogicalLinkStatus(PduApiDelegates api, uint moduleHandle, uint logicalLinkHandle)
+    {
+        var call = ToCallResult(api.GetStatus(
+            moduleHandle,
+            logicalLinkHandle,
+            PduHandleUndefined,
+            out var statusCode,
+            out var timestamp,
+            out var extraInfo));
+
+        return new PduStatusProbe(
+            call,
+            statusCode,
+            PduStatusName(statusCode),
+            timestamp,
+            extraInfo);
+    }
+
+    private static PduApiCallResult CreateComLogicalLink(
+        PduApiDelegates api,
+        uint moduleHandle,
+        MdfResourceTemplate template,
+        uint resourceId,
+        out uint logicalLinkHandle)
+    {
+        var clPhysFlagsPtr = IntPtr.Zero;
+        var inputDataPtr = IntPtr.Zero;
+        logicalLinkHandle = 0;
+
+        try
+        {
+            clPhysFlagsPtr = Marshal.AllocHGlobal(Marshal.SizeOf<uint>());
+            for (var index = 0; index < 4; index++)
+            {
+                Marshal.WriteByte(clPhysFlagsPtr, index, 0x00);
+            }
+
+            var flagData = new PduFlagDataNative((uint)Marshal.SizeOf<uint>(), clPhysFlagsPtr);
+            inputDataPtr = Marshal.AllocHGlobal(Marshal.SizeOf<PduFlagDataNative>());
+            Marshal.StructureToPtr(flagData, inputDataPtr, false);
+
+            return ToCallResult(api.CreateComLogicalLink(
+                moduleHandle,
+                IntPtr.Zero,
+                resourceId,
+                IntPtr.Zero,
+                out logicalLinkHandle,
+                inputDataPtr));
+        }
+        finally
+        {
+            if (inputDataPtr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(inputDataPtr);
+            }
+
+            if (clPhysFlagsPtr != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(clPhysFlagsPtr);
+            }
+        }
+    }
+
+    private static PduApiCallResult ToCallResult(uint code, string? forcedName = null, string? detail = null)
+    {
+        return new PduApiCallResult(
+            code,
+            $"0x{code:X8}",
+            forcedName ?? PduErrorName(code),
+            code == 0,
+            detail);
+    }
+
+    private static bool ModuleMatchesActiveVci(
+        PduModuleDataNative moduleData,
+        string typeName,
+        ActiveVciSelectionStatus activeVci)
+    {
+        if (!HasManualVciSelection(activeVci))
+        {
+            return true;
+        }
+
+        var haystack = string.Join(
+            " ",
+            new[]
+            {
+                typeName,
+                ReadAnsi(moduleData.VendorModuleName),
+                ReadAnsi(moduleData.VendorAdditionalInfo),
+            }.Where(value => !string.IsNullOrWhiteSpace(value)));
+
+        return ContainsSelectionValue(haystack, activeVci.SerialNumber) ||
+               ContainsSelectionValue(haystack, activeVci.IpAddress) ||
+               ContainsSelectionValue(haystack, SerialFromSelectionId(activeVci.SelectionId)) ||
+               SelectionHasOnlyDisplay(activeVci) && ContainsSelectionValue(haystack, activeVci.DisplayName);
+    }
+
+    private static bool HasManualVciSelection(ActiveVciSelectionStatus? activeVci)
+    {
+        return string.Equals(activeVci?.Mode, "manual", StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool ContainsSelectionValue(string haystack, string? value)
+    {
+        return !string.IsNullOrWhiteSpace(value) &&
+               haystack.Contains(value.Trim(), StringComparison.OrdinalIgnoreCase);
+    }
+
+    private static bool SelectionHasOnlyDisplay(ActiveVciSelectionStatus activeVci)
+    {
+        return string.IsNullOrWhiteSpace(activeVci.SerialNumber) &&
+               string.IsNullOrWhiteSpace(activeVci.IpAddress) &&
+               string.IsNullOrWhiteSpace(activeVci.InstanceId);
+    }
+
+    private static string? SerialFromSelectionId(string? selectionId)
+    {
+        return selectionId?.StartsWith("serial:", StringComparison.OrdinalIgnoreCase) == true
+            ? selectionId["serial:".Length..]
+            : null;
+    }
+
+    private static string? ReadAnsi(IntPtr pointer)
+    {
+        return pointer == IntPtr.Zero ? null : Marshal.PtrToStringAnsi(pointer);
+    }
+
     private sealed partial class SharedModuleAdapter
     {
-        private void Run()
+        private readonly ConcurrentQueue<Action> commands = [];
+        private readonly Queue<SharedModuleLink> pendingOpens = [];
+        private readonly List<SharedModuleLink> links = [];
+        private readonly List<SharedModuleLink> finalLinks = [];
+        private readonly AutoResetEvent wake = new(false);
+        private bool started;
+        private volatile bool stopping;
+        private PduRuntime runtime;
+        private ActiveVciSelectionStatus selection;
+        private PduApiDelegates? api;
+        private nint library;
+        private bool directorySet;
+        private bool constructed;
+        private bool moduleConnected;
+        private uint module;
+        private MdfCatalog? catalog;
+        private uint moduleTypeId;
+        private string? moduleType;
+        private PduApiCallResult construct = ToCallResult(PduHandleUndefined, "VDCORE_NOT_STARTED");
+        private PduApiCallResult getModuleIds;
+        private PduApiCallResult moduleConnect;
+        private PduApiCallResult moduleDisconnect;
+        private PduApiCallResult destruct;
+        private string? adapterError;
+
+        internal readonly HashSet<string> Leases =
+            new(StringComparer.Ordinal);
+
+        internal readonly HashSet<string> ClosingLeases =
+            new(StringComparer.Ordinal);
+
+        internal readonly Dictionary<string, SharedModuleLink> Connections =
+            new(StringComparer.Ordinal);
+
+        internal readonly TaskCompletionSource Ready =
+            new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        internal readonly TaskCompletionSource<AdapterSessionCloseResponse> Closed =
+            new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        internal SharedSessionTransportResolution TransportResolution { get; private set; } =
+            SharedSessionTransportResolution.Unknown;
+
+        internal ConnectorVciAuditOpenedAdapter? OpenedAuditIdentity { get; private set; }
+
+        internal ConnectorVciAuditOpenedAdapter? CurrentAuditIdentity =>
+            stopping || !Ready.Task.IsCompletedSuccessfully ? null : OpenedAuditIdentity;
+
+        private static void RequireNativeOpenCall(PduApiCallResult call, string operation)
         {
-            var lockAcquired = false;
-            try
+            if (call.Succeeded)
             {
-                while (!(lockAcquired = SessionLock.Wait(100)))
-                {
-                    if (stopping) return;
-                }
-                if (stopping) return;
-                Initialize();
-                Ready.TrySetResult();
-
-                while (!stopping)
-                {
-                    while (commands.TryDequeue(out var command)) command();
-                    while (pendingOpens.TryDequeue(out var next))
-                    {
-                        if (!next.Session.IsClosing &&
-                            (links.Count >= 2 || !CanOpenAlongside(next)))
-                        {
-                            next.Error =
-                                "The adapter transport is occupied by an active or incompatible module connection. Close that connection before opening this route.";
-                            next.ErrorKind = "route-unavailable";
-                            CloseLink(next);
-                            continue;
-                        }
-                        OpenLink(next);
-                    }
-                    foreach (var link in links.ToArray()) PollLink(link);
-                    if (!stopping) wake.WaitOne(2);
-                }
-            }
-            catch (Exception error)
-            {
-                adapterError ??= error.Message;
-            }
-            finally
-            {
-                stopping = true;
-                SharedModuleLink[] activeLinks;
-                lock (AdapterGate)
-                {
-                    if (ReferenceEquals(sharedModuleAdapter, this)) sharedModuleAdapter = null;
-                    activeLinks = Connections.Values.ToArray();
-                    Leases.Clear();
-                }
-                foreach (var link in activeLinks)
-                {
-                    link.Error ??= adapterError ?? "The adapter session closed before this connection finished.";
-                    link.Session.RequestClose();
-                    link.Session.Opened.TrySetException(
-                        new ModuleConnectionOpenException(link.Error, "transport"));
-                    var primitive = link.Pending;
-                    if (primitive != null) primitive.Result?.TrySetException(
-                        new InvalidOperationException(link.Error));
-                    CleanupLink(link);
-                    if (!finalLinks.Contains(link)) finalLinks.Add(link);
-                }
-                if (moduleConnected) moduleDisconnect = Cleanup(
-                    () => api!.ModuleDisconnect(module));
-                if (constructed) destruct = Cleanup(() => api!.Destruct());
-                if (library != 0)
-                {
-                    try { NativeLibrary.Free(library); }
-                    catch (Exception error) { adapterError ??= error.Message; }
-                }
-                if (directorySet) SetDllDirectory(null);
-                if (lockAcquired) SessionLock.Release();
-                var nativeClosed = adapterError == null &&
-                    moduleDisconnect?.Succeeded == true && destruct?.Succeeded == true;
-                Ready.TrySetException(new InvalidOperationException(
-                    adapterError ?? "The adapter session closed before opening."));
-                foreach (var link in finalLinks) CompleteClosed(link, false);
-                Closed.TrySetResult(new AdapterSessionCloseResponse(
-                String.Empty,
-                nativeClosed,
-                false,
-                moduleDisconnect,
-                destruct,
-                nativeClosed ? null : adapterError ??
-                    "The adapter did not report successful native teardown."));
-            }
-        }
-
-        private void Initialize()
-        {
-            var directory = Path.GetDirectoryName(runtime.LibraryPath);
-            if (OperatingSystem.IsWindows() && !String.IsNullOrWhiteSpace(directory))
-                directorySet = SetDllDirectory(directory);
-            library = NativeLibrary.Load(runtime.LibraryPath);
-            api = PduApiDelegates.Create(library);
-            catalog = MdfCatalog.Load(runtime.ModuleDescriptionPath);
-            construct = ToCallResult(
-                api.Construct(IntPtr.Zero, IntPtr.Zero));
-            if (construct.Code == PduErrSharingViolation)
-            {
-                _ = api.Destruct();
-                construct = ToCallResult(
-                    api.Construct(IntPtr.Zero, IntPtr.Zero));
-            }
-            if (!construct.Succeeded)
-                throw new InvalidOperationException(
-                    $"PDUConstruct failed: {construct.Name}.");
-            constructed = true;
-            PduModuleAuditIdentity? selectedIdentity = null;
-            var connection = FindFirstModuleForTransport(
-                api, catalog, null, selection, out getModuleIds,
-                identity => selectedIdentity = identity);
-            if (connection == null) throw new InvalidOperationException(
-                "No matching D-PDU adapter was found.");
-            module = connection.Value.ModuleHandle;
-            moduleTypeId = connection.Value.ModuleTypeId;
-            moduleType = catalog.GetModuleTypeName(connection.Value.ModuleTypeId);
-            moduleConnect = ToCallResult(api.ModuleConnect(module));
-            if (!moduleConnect.Succeeded)
-                throw new InvalidOperationException(
-                    $"PDUModuleConnect failed: {moduleConnect.Name}.");
-            moduleConnected = true;
-            TransportResolution = ResolveTransportResolution(catalog, moduleTypeId);
-            if (selectedIdentity != null) OpenedAuditIdentity =
-                ConnectorVciAuditState.Opened(
-                    runtime, selection, selectedIdentity, DateTimeOffset.UtcNow);
-        }
-
-        private static SharedSessionTransportResolution ResolveTransportResolution(
-            MdfCatalog catalog,
-            uint moduleTypeId)
-        {
-            bool? CanResolve(params PduTransportProfile[] profiles)
-            {
-                var resolved = false;
-                foreach (var profile in profiles)
-                {
-                    if (!catalog.TryResolveModuleTransport(
-                        moduleTypeId, profile, out var usable)) continue;
-                    resolved = true;
-                    if (usable) return true;
-                }
-                return resolved ? false : null;
-            }
-
-            return new SharedSessionTransportResolution(
-                CanResolve(
-                    ResolveBuiltInProfile("uds_can", null, null),
-                    ResolveBuiltInProfile("uds_can", "low-speed fault-tolerant CAN", "ISO 11898-3")),
-                CanResolve(ResolveBuiltInProfile("doip", null, null)),
-                CanResolve(ResolveBuiltInProfile("kwp2000_can_tp20", null, null)),
-                CanResolve(ResolveBuiltInProfile("kwp2000_kline", null, null)));
-        }
-
-        private static bool SameModuleRoute(
-            ModuleConnectionOpenRequest left,
-            ModuleConnectionOpenRequest right)
-        {
-            PduApiTransportProfiles.TryResolve(left.Transport, out var leftProfile, out _);
-            PduApiTransportProfiles.TryResolve(right.Transport, out var rightProfile, out _);
-            if (leftProfile != rightProfile) return false;
-            if (!PduApiTransportProfiles.IsCan(leftProfile) &&
-                !PduApiTransportProfiles.IsObdCan(leftProfile))
-                return left.Target?.TargetAddress == right.Target?.TargetAddress &&
-                   left.Target?.LogicalEcuAddress == right.Target?.LogicalEcuAddress;
-            return left.RequestCanId == right.RequestCanId &&
-                   left.ResponseCanId == right.ResponseCanId;
-        }
-
-        private bool CanOpenAlongside(SharedModuleLink next)
-        {
-            if (next.Session.IsClosing || links.Count == 0) return true;
-            return IsParallelCan(next) && links.All(
-                item => IsParallelCan(item) &&
-                    item.Profile == next.Profile &&
-                    item.Request.ResponseCanId != next.Request.ResponseCanId &&
-                    BusSettings(item).SequenceEqual(BusSettings(next)));
-        }
-
-        private IEnumerable<(uint Id, uint Value)> BusSettings(
-            SharedModuleLink link) => (link.Request.ComParameters ?? Array.Empty<ModuleComParameter>())
-                .Select(item => (Parameter: item.Id == null
-                    ? item.Name is { } name && catalog!.GetComParameterId(name) is { } resolved
-                        ? catalog.GetComParameter(resolved)
-                        : null
-                    : catalog!.GetComParameter(item.Id.Value), item.Value))
-                .Where(item => item.Parameter?.Class == "BUSTYPE")
-                .Select(item => (item.Parameter!.Id, item.Value))
-                .OrderBy(item => item.Id);
-
-        private bool IsParallelCan(SharedModuleLink link)
-        {
-            if (!PduApiTransportProfiles.IsCan(link.Profile) ||
-                link.Profile.IsCanFd) return false;
-            return link.Request.ComParameters?.Any(item =>
-                    (item.Id ?? (item.Name is { } name
-                        ? catalog!.GetComParameterId(name)
-                        : null)) is { } id &&
-                    ((id == catalog!.GetComParameterId("CP_CANFDBaudrate") &&
-                        item.Value != 0) ||
-                    (id == catalog.GetComParameterId("CP_CANFDTxMaxDataLength") &&
-                        item.Value != 0) ||
-                    (id == catalog.GetComParameterId("CP_Baudrate") &&
-                        item.Value != 500000))) != true;
-        }
-
-        private PduApiCallResult Cleanup(Func<uint> call)
-        {
-            try
-            {
-                var result = ToCallResult(call());
-                if (!result.Succeeded && adapterError == null)
-                    adapterError = $"Native cleanup failed: {result.Name}.";
-                return result;
-            }
-            catch (Exception error)
-            {
-                adapterError ??= error.Message;
-                return new PduApiCallResult(
-                    PduHandleUndefined, "FFFFFFFF", "cleanup_exception", false, error.Message);
-            }
-        }
-
-        private void OpenLink(SharedModuleLink link)
-        {
-            if (link.Session.IsClosing)
-            {
-                link.Error = "The module connection was canceled before native opening.";
-                CloseLink(link);
                 return;
             }
-            links.Add(link);
-            try
-            {
-                var request = link.Request;
-                var target = BuildVdcorePduTarget(request.Target);
-                link.Template = catalog!.GetLogicalLinkResource(
-                    moduleTypeId, link.Profile) ?? throw new ModuleConnectionOpenException(
-                    $"The connector's currently opened shared native-module session cannot resolve a {link.Profile.DisplayName} resource with its current catalog. This does not establish physical VCI capability or vehicle/module absence.",
-                    "route-unavailable");
-                var resources = ProbeResource(api!, catalog, module, link.Template);
-                link.Resource =
-                    resources.Matches.FirstOrDefault(item =>
-                        String.Equals(
-                            item.ShortName,
-                            link.Template.ShortName,
-                            StringComparison.OrdinalIgnoreCase))?.ResourceId ??
-                    resources.Matches.FirstOrDefault()?.ResourceId;
-                if (link.Resource == null)
-                {
-                    RequireNativeOpenCall(resources.Call, "PDUGetResourceIds");
-                    throw new ModuleConnectionOpenException(
-                        $"The runtime did not expose resource {link.Template.ShortName}.",
-                        "route-unavailable");
-                }
-                link.Create = CreateComLogicalLink(
-                    api!, module, link.Template, link.Resource.Value, out link.Handle);
-                RequireNativeOpenCall(link.Create, "PDUCreateComLogicalLink");
-                link.Created = true;
-                var timing = request.P2Max is { } p2
-                    ? new VdcoreInstructionTiming(p2, request.P2Star.Value)
+
+            var routeFailure = call.Code is 0x00000030 or 0x00000031 or
+                0x00000032 or 0x00000050 or 0x00000061 or 0x00000062 or
+                0x00000063 or 0x00000064 or 0x00000080 or 0x00000081 or
+                             0x000000A0 or 0x000000A1 or 0x000000A6;
+            throw new ModuleConnectionOpenException(
+                $"{operation} failed: {call.Name}.",
+                routeFailure ? "route-unavailable" : "transport");
+        }
+
+        private IReadOnlyList<(MdfComParameter Parameter, uint Value)> ResolveModuleSettings(
+            SharedModuleLink link,
+            PduVehicleIdentityTarget target)
+        {
+            var resolved = new Dictionary<uint, (MdfComParameter Parameter, uint Value)>();
+
+            uint? Value(string name) =>
+                catalog.GetComParameterId(name) is { } id && resolved.TryGetValue(id, out var found)
+                    ? found.Value
                     : null;
-                var requestedBus = ResolveModuleSettings(link, target);
-                link.Parameters = ApplyTransportComParameters(
-                    api!, module, link.Handle, target, link.Profile, timing)
-                    .Concat(requestedBus
-                        .Where(item => item.Parameter.Class != "UNIQUE_ID")
-                        .Select(item => SetUnum32ComParam(
-                            api!, module, link.Handle, item.Parameter.Id,
-                            item.Parameter.Name, item.Value)))
-                    .ToArray();
-                foreach (var parameter in link.Parameters)
+
+            void Check(string name, uint value)
+            {
+                if (Value(name) is { } existing && existing != value)
                 {
-                    if (parameter.Get is { Succeeded: false } read)
-                        RequireNativeOpenCall(parameter.Get, parameter.ParamName);
-                    if (parameter.Set is { Succeeded: false } write)
-                        RequireNativeOpenCall(parameter.Set, parameter.ParamName);
-                    if (!String.IsNullOrWhiteSpace(parameter.Error))
-                        throw new ModuleConnectionOpenException(
-                            $"{parameter.ParamName}: {parameter.Error}", "route-unavailable");
-                }
-                link.ResponseTable = ApplyUniqueRespIdTable(
-                    api!, module, link.Handle, target, link.Profile,
-                    requestedBus.Where(item => item.Parameter.Class == "UNIQUE_ID")
-                        .ToDictionary(item => item.Parameter.Id, item => item.Value));
-                if (link.ResponseTable.Set?.Succeeded != true ||
-                    !String.IsNullOrWhiteSpace(link.ResponseTable.Error))
-                {
-                    if (link.ResponseTable.Get is { Succeeded: false } read)
-                        RequireNativeOpenCall(link.ResponseTable.Get, "PDUGetUniqueRespIdTable");
-                    if (link.ResponseTable.Set is { Succeeded: false } write)
-                        RequireNativeOpenCall(link.ResponseTable.Set, "PDUSetUniqueRespIdTable");
                     throw new ModuleConnectionOpenException(
-                        link.ResponseTable.Error ??
-                        "The native response table could not be applied.",
+                        $"{name} conflicts with the supplied route or timing.",
                         "route-unavailable");
                 }
-                link.Connect = ToCallResult(api!.Connect(module, link.Handle));
-                RequireNativeOpenCall(link.Connect, "PDUConnect");
-                link.Connected = true;
-                link.Start = StartComPrimitive(
-                    api!, module, link.Handle,
-                    PduComPrimitiveStartCommunication, Array.Empty<byte>(),
-                    Array.Empty<PduExpectedResponseSpec>(), out var startHandle);
-                RequireNativeOpenCall(link.Start, "PDUStartComPrimitive(STARTCOMM)");
-                link.StartHandle = startHandle;
-                link.Pending = new SharedPrimitive(
-                    startHandle, link.Start, null, request.StartCommunicationTimeoutMs, null);
             }
-            catch (Exception error)
+
+            void AddNamed(string name, uint value)
             {
-                link.Error = error.Message;
-                link.ErrorKind = (error as ModuleConnectionOpenException)?.ErrorKind ?? "transport";
-                CloseLink(link);
+                if (catalog.GetComParameterId(name) is not { } id)
+                {
+                    throw new ModuleConnectionOpenException(
+                        $"The runtime MDF does not expose {name}.",
+                        "route-unavailable");
+                }
+
+                Add(id, value);
             }
+
+            void Add(uint id, uint value)
+            {
+                var parameter = catalog.GetComParameter(id) ??
+                    throw new ModuleConnectionOpenException(
+                        $"Native communication parameter {id} is not in the runtime MDF.",
+                        "route-unavailable");
+                if (parameter.DataType != "PDU_PT_UNUM32")
+                {
+                    throw new ModuleConnectionOpenException(
+                        $"{parameter.Name} is {parameter.DataType}; this route requires a scalar UNUM32 setting.",
+                        "route-unavailable");
+                }
+
+                if (resolved.TryGetValue(id, out var existing) && existing.Value != value)
+                {
+                    throw new ModuleConnectionOpenException(
+                        $"Conflicting values were supplied for {parameter.Name}.",
+                        "route-unavailable");
+                }
+
+                resolved[id] = (parameter, value);
+            }
+
+            foreach (var item in link.Request.ComParameters ?? [])
+            {
+                var found = string.IsNullOrWhiteSpace(item.Name)
+                    ? null
+                    : catalog.GetComParameterId(item.Name);
+                if (item.Name is not null &&
+                    (found is null || item.Id is not null && item.Id != found))
+                {
+                    throw new ModuleConnectionOpenException(
+                        $"The native MDF does not define the requested parameter {item.Name} with that ID.",
+                        "route-unavailable");
+                }
+
+                Add(item.Id ?? found ?? throw new ModuleConnectionOpenException(
+                    "The native parameter could not be resolved.",
+                    "route-unavailable"), item.Value);
+            }
+
+            if (PduApiTransportProfiles.IsTp20(link.Profile))
+            {
+                AddNamed("CPM_VWTP_DestAddr", target.TargetAddress!.Value);
+                if (target.TesterAddress is { } testerAddress)
+                {
+                    AddNamed("CPM_VWTP_TesterAddr", testerAddress);
+                }
+            }
+            else if (PduApiTransportProfiles.IsKwpKLine(link.Profile) ||
+                     PduApiTransportProfiles.IsObdKLine(link.Profile))
+            {
+                AddNamed("CP_PhysReqTargetAddr", target.TargetAddress!.Value);
+                if (Value("CP_EcuRespSourceAddress") is null)
+                {
+                    AddNamed("CP_EcuRespSourceAddress", target.TargetAddress.Value);
+                }
+
+                if (target.TesterAddress is { } testerAddress)
+                {
+                    AddNamed("CP_TesterSourceAddress", testerAddress);
+                }
+            }
+            else if (PduApiTransportProfiles.IsCan(link.Profile) ||
+                     PduApiTransportProfiles.IsObdCan(link.Profile))
+            {
+                Check("CP_CanPhysReqId", target.RequestCanId);
+                Check("CP_CanRespUSDTId", target.ResponseCanId);
+            }
+            else if (PduApiTransportProfiles.IsDoIp(link.Profile))
+            {
+                Check("CP_DoIPLogicalEcuAddress", target.LogicalEcuAddress!.Value);
+                Check("CP_DoIPLogicalGatewayAddress", target.LogicalGatewayAddress!.Value);
+                Check("CP_DoIPLogicalTesterAddress", target.LogicalTesterAddress!.Value);
+            }
+
+            if (link.Request.P2Max is { } open)
+            {
+                Check("CP_ModifyTiming", 0x01);
+                Check("CP_P2Max", open);
+                Check("CP_P2Star", link.Request.P2Star!.Value);
+            }
+
+            if (link.Profile.IsCanFd || Value("CP_CANFDBaudrate") is > 0 ||
+                Value("CP_CANFDTxMaxDataLength") is > 0)
+            {
+                if (Value("CP_CANFDBaudrate") is not > 0 || Value("CP_CANFDTxMaxDataLength") is not > 0 or > 15 ||
+                    Value("CP_Baudrate") is not > 0)
+                {
+                    throw new ModuleConnectionOpenException(
+                        "CAN FD requires the native nominal/data baudrates and transmit data length; Classic CAN defaults cannot be substituted.",
+                        "route-unavailable");
+                }
+            }
+
+            return [.. resolved.Values];
         }
 
-        private void BeginSession(SharedModuleLink link)
+        public SharedModuleAdapter(
+            PduRuntime runtime,
+            ActiveVciSelectionStatus selection) =>
+            (this.runtime, this.selection) = (runtime, selection);
+
+        internal bool Matches(
+            PduRuntime candidate,
+            ActiveVciSelectionStatus active) =>
+            string.Equals(
+                runtime.LibraryPath,
+                candidate.LibraryPath,
+                StringComparison.OrdinalIgnoreCase) &&
+            selection.Mode == active.Mode &&
+            selection.SelectionId == active.SelectionId &&
+            selection.SerialNumber == active.SerialNumber &&
+            selection.InstanceId == active.InstanceId &&
+            selection.IpAddress == active.IpAddress;
+
+        internal void Start()
         {
-            if (link.Session.IsClosing)
+            if (started)
             {
-                CloseLink(link);
                 return;
             }
-            _ = Task.Run(() =>
-            {
-                try
-                {
-                    link.Session.Run((
-                        bytes,
-                        timeout,
-                        expectedPrefix) =>
-                        {
-                            var reply = new TaskCompletionSource<PduVehicleIdentityReadProbe>(
-                                TaskCreationOptions.RunContinuationsAsynchronously);
-                            lock (AdapterGate)
-                            {
-                                if (stopping) throw new InvalidOperationException(
-                                    "The adapter session is closing.");
-                                Post(() => BeginExchange(
-                                    link, bytes, timeout, expectedPrefix, reply));
-                            }
-                            if (!ReferenceEquals(Task.WhenAny(
-                                reply.Task, Closed.Task).GetAwaiter().GetResult(), reply.Task))
-                                throw new InvalidOperationException(
-                                    "The shared adapter closed before this exchange completed.");
-                            return reply.Task.GetAwaiter().GetResult();
-                        });
-                }
-                finally
-                {
-                    lock (AdapterGate)
-                    {
-                        if (!stopping) Post(() => CloseLink(link));
-                    }
-                }
-            });
+
+            started = true;
+            _ = Task.Run(Run);
         }
 
-        private void BeginExchange(
-            SharedModuleLink link,
-            byte[] bytes,
-            int timeout,
-            byte[] expectedPrefix,
-            TaskCompletionSource<PduVehicleIdentityReadProbe> reply)
+        internal void AddConnection(
+            ModuleConnectionSession session,
+            ModuleConnectionOpenRequest request)
         {
-            try
+            var adapterSession = request.AdapterSessionId;
+            if (adapterSession is not null && ClosingLeases.Contains(adapterSession))
             {
-                if (link.Cleaned || link.Session.IsClosing || link.Pending != null)
-                    throw new InvalidOperationException(
-                        "The native module link is closed or already has an active exchange.");
-                var start = StartComPrimitive(
-                    api!, module, link.Handle,
-                    PduComPrimitiveSendReceive, bytes,
-                    ModuleExpectedResponses(
-                        bytes, expectedPrefix,
-                        PduApiTransportProfiles.IsLegacyAddressed(link.Profile)),
-                    out var handle);
-                if (!start.Succeeded)
-                {
-                    reply.TrySetResult(new PduVehicleIdentityReadProbe("Module exchange", ToHex(bytes),
-                        start, null, null, Array.Empty<PduEventProbe>(), false,
-                        Array.Empty<string>(), null, null,
-                        $"Native send/receive failed: {start.Name}."));
-                    return;
-                }
-                link.Pending = new SharedPrimitive(handle, start, bytes, timeout, reply);
+                throw new InvalidOperationException("The adapter session is closing.");
             }
-            catch (Exception error) { reply.TrySetException(error); }
+
+            if (Connections.Values.Any(item => SameModuleRoute(item.Request, request)))
+            {
+                throw new InvalidOperationException(
+                    "This physical module route already has an open connection.");
+            }
+
+            var link = new SharedModuleLink(session, request);
+            Connections.Add(session.Id, link);
+            session.Submitted = true;
+            Post(() => pendingOpens.Enqueue(link));
         }
 
-        private void PollLink(SharedModuleLink link)
+        internal bool RetireIfUnused()
         {
-            var pending = link.Pending;
-            if (pending == null) return;
-            var queueEmpty = DrainLinkEvents(link, pending);
-            if (pending.Error != null || pending.Clock.ElapsedMilliseconds >= pending.Timeout ||
-                (queueEmpty && PrimitiveFinished(pending.Events, pending.Handle)))
-                FinishPrimitive(link, pending);
+            if (Connections.Count != 0 || Leases.Count != 0)
+            {
+                return false;
+            }
+
+            stopping = true;
+            if (ReferenceEquals(sharedModuleAdapter, this))
+            {
+                sharedModuleAdapter = null;
+            }
+
+            wake.Set();
+            return true;
         }
 
-        private bool DrainLinkEvents(SharedModuleLink link, SharedPrimitive pending)
+        private void Post(Action action)
         {
-            var queueEmpty = false;
-            try
-            {
-                while (true)
-                {
-                    var result = api!.GetEventItem(module, link.Handle, out var item);
-                    if (result == PduErrEventQueueEmpty) { queueEmpty = true; break; }
-                    if (result != 0)
-                    {
-                        pending.Error = $"PDUGetEventItem failed: {PduErrorName(result)}.";
-                        break;
-                    }
-                    if (item == 0) return queueEmpty;
-                    PduEventProbe decoded;
-                    try
-                    {
-                        decoded = ReadEventItem(item);
-                    }
-                    finally
-                    {
-                        var destroyed = api.DestroyItem(item);
-                        if (destroyed != 0)
-                            throw new InvalidOperationException(
-                                $"PDUDestroyItem failed: {PduErrorName(destroyed)}.");
-                    }
-                    pending.Events.Add(decoded);
-                    if (pending.Events.Count > 512) break;
-                    if (decoded.ComPrimitiveHandle == pending.Handle &&
-                        decoded.ItemTypeCode == PduItemResult &&
-                        ++pending.ResponseCount > 64) break;
-                }
-                if (!queueEmpty && pending.Error == null)
-                    pending.Error = "Native response/event limit exceeded.";
-            }
-            catch (Exception error) { pending.Error = error.Message; }
-            return queueEmpty;
-        }
-
-        private PduApiCallResult? CancelPendingPrimitive(
-            SharedModuleLink link,
-            SharedPrimitive pending)
-        {
-            try
-            {
-                var queueEmpty = false;
-                var cancel = PduPrimitiveCancellation.CancelIfActive(
-                    () => queueEmpty &&
-                        PrimitiveFinished(pending.Events, pending.Handle),
-                    () => queueEmpty = DrainLinkEvents(link, pending),
-                    () => api!.CancelComPrimitive(module, link.Handle, pending.Handle),
-                    failed => adapterError ??=
-                        $"Native cleanup failed: {PduErrorName(failed)}.");
-                return cancel == null ? null : ToCallResult(cancel.Value);
-            }
-            catch (Exception error)
-            {
-                adapterError ??= error.Message;
-                return new PduApiCallResult(
-                    PduHandleUndefined, "FFFFFFFF", "cleanup_exception", false, error.Message);
-            }
+            commands.Enqueue(action);
+            wake.Set();
         }
     }
 }
