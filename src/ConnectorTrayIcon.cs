@@ -63,7 +63,7 @@ internal sealed class ConnectorTrayIcon : IDisposable
     private static string PrimaryUrl(string urls)
     {
         return urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).FirstOrDefault()
-            ?? "http://127.0.0.1:55154";
+            ?? ConnectorListenUrls.Default;
     }
 
     private sealed class TrayApplicationContext : System.Windows.Forms.ApplicationContext

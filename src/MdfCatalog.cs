@@ -142,7 +142,7 @@ internal sealed class MdfCatalog
 
     public MdfResourceTemplate? GetPreferredLogicalLinkResource(uint moduleTypeId)
     {
-        var profile = new PduTransportProfile("iso14229_can", "can", "ISO 14229", "ISO 11898-2", "high-speed CAN", "obd_6_14", false);
+        var profile = PduApiTransportProfiles.DefaultHighSpeedCan();
         return GetLogicalLinkResource(moduleTypeId, profile);
     }
 

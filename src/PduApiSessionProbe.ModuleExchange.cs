@@ -30,7 +30,7 @@ internal static partial class PduApiSessionProbe
 
         switch (item.ItemType)
         {
-            case 0x1301:
+            case PduItemStatus:
                 if (item.Data != IntPtr.Zero)
                 {
                     var status = Marshal.ReadInt32(item.Data);
@@ -39,7 +39,7 @@ internal static partial class PduApiSessionProbe
                 }
                 break;
 
-            case 0x1302:
+            case PduItemError:
                 if (item.Data != IntPtr.Zero)
                 {
                     var error = Marshal.PtrToStructure<PduErrorDataNative>(item.Data);
@@ -49,7 +49,7 @@ internal static partial class PduApiSessionProbe
                 }
                 break;
 
-            case 0x1303:
+            case PduItemInfo:
                 if (item.Data != IntPtr.Zero)
                 {
                     var info = Marshal.PtrToStructure<PduInfoDataNative>(item.Data);
@@ -58,7 +58,7 @@ internal static partial class PduApiSessionProbe
                 }
                 break;
 
-            case 0x1300:
+            case PduItemResult:
                 if (item.Data != IntPtr.Zero)
                 {
                     var result = Marshal.PtrToStructure<PduResultDataNative>(item.Data);
@@ -69,7 +69,7 @@ internal static partial class PduApiSessionProbe
                     rxFlags = ReadFlagHex(result.RxFlag);
                     timestampFlags = ReadFlagHex(result.TimestampFlags);
                     diagnosticPdu = ReadHex(result.DataBytes, result.NumDataBytes);
-                    if (result.NumDataBytes > PduItemIoUnum32)
+                    if (result.NumDataBytes > ObdeTra.Protocol.ConnectorModuleExactContract.MaximumPduBytes)
                     {
                         errorCode = PduHandleUndefined;
                         errorName = "Native PDU exceeded 4096 bytes; raw prefix retained";
@@ -145,7 +145,7 @@ internal static partial class PduApiSessionProbe
             return null;
         }
 
-        var count = checked((int)Math.Min(length, PduItemIoUnum32));
+        var count = checked((int)Math.Min(length, ObdeTra.Protocol.ConnectorModuleExactContract.MaximumPduBytes));
         var bytes = new byte[count];
         Marshal.Copy(pointer, bytes, 0, count);
         return ToHex(bytes);

@@ -41,7 +41,7 @@ internal static partial class PduApiSessionProbe
         var dataPtr = IntPtr.Zero;
         try
         {
-            var call = ToCallResult(api.IoCtl(moduleHandle, PduHandleUndefined, 5, IntPtr.Zero, out dataPtr));
+            var call = ToCallResult(api.IoCtl(moduleHandle, PduHandleUndefined, PduIoCtlReadVbatt, IntPtr.Zero, out dataPtr));
             if (!call.Succeeded || dataPtr == IntPtr.Zero)
             {
                 return null;
@@ -270,14 +270,7 @@ internal static partial class PduApiSessionProbe
         return FindFirstModuleForTransport(
             api,
             catalog,
-            new PduTransportProfile(
-                "iso14229_can",
-                "can",
-                "ISO 14229",
-                "ISO 11898-2",
-                "high-speed CAN",
-                "obd_6_14",
-                false),
+            PduApiTransportProfiles.DefaultHighSpeedCan(),
             activeVci,
             out getModuleIds);
     }

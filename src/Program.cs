@@ -53,7 +53,7 @@ internal class Program
         var connector = relay.Map(app);
         connector.MapGet("/", () => Results.Redirect("/api/v1/hello"));
         connector.MapGet("/api/v1/hello", () => ConnectorMetadata.Hello(
-            "0.1.2",
+            ThisAssembly.Version,
             installationIdentity));
         connector.MapGet("/api/v1/status", async (ConnectorInventory inventory) =>
             await inventory.BuildStatusAsync(false));

@@ -29,8 +29,8 @@ public sealed class ConnectorModuleCapabilities
     public int ContractVersion { get; }
     public bool Advertised { get; }
     public string ProtocolFamily { get; }
-    public int MaximumRequestBytes => 4096;
-    public int MaximumResponseBytes => 4096;
+    public int MaximumRequestBytes => ConnectorModuleExactContract.MaximumPduBytes;
+    public int MaximumResponseBytes => ConnectorModuleExactContract.MaximumPduBytes;
     public IReadOnlyList<byte> Services => Array.AsReadOnly(services.ToArray());
 
     public bool Supports(byte service) => services.Contains(service);
