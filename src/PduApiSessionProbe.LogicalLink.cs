@@ -507,8 +507,8 @@ internal static partial class PduApiSessionProbe
         uint logicalLinkHandle,
         uint comPrimitiveHandle)
     {
-        PduApiCallResult result = ToCallResult(api.GetStatus(moduleHandle, logicalLinkHandle, comPrimitiveHandle, out uint comPrimitiveStatusCode, out uint errorCode, out uint vendorInfoDataSize));
-        return new PduStatusProbe(result, comPrimitiveStatusCode, PduStatusName(comPrimitiveStatusCode), errorCode, vendorInfoDataSize);
+        PduApiCallResult result = ToCallResult(api.GetStatus(moduleHandle, logicalLinkHandle, comPrimitiveHandle, out uint comPrimitiveStatusCode, out uint timestamp, out uint extraInfo));
+        return new PduStatusProbe(result, comPrimitiveStatusCode, PduStatusName(comPrimitiveStatusCode), timestamp, extraInfo);
     }
 
     private static PduApiCallResult StartComPrimitive(

@@ -168,15 +168,15 @@ internal static partial class PduApiSessionProbe
                 return Array.Empty<PduExpectedResponseSpec>();
             }
 
-            var positiveRequestId = requestBytes.Take(prefixLength).ToArray();
-            positiveRequestId[0] += 0x40;
+            var positivePrefix = requestBytes.Take(prefixLength).ToArray();
+            positivePrefix[0] += 0x40;
             return
             [
                 new PduExpectedResponseSpec(
                     ResponseType: 0,
                     AcceptanceId: 1,
                     Mask: Enumerable.Repeat((byte)0xFF, prefixLength).ToArray(),
-                    Pattern: positiveRequestId),
+                    Pattern: positivePrefix),
                 new PduExpectedResponseSpec(
                     ResponseType: 1,
                     AcceptanceId: 2,
@@ -562,10 +562,10 @@ internal static partial class PduApiSessionProbe
             return "The exchange returned no PDUs or exceeded the 64-PDU limit.";
         }
 
-        var terminalPositive = false;
+        var terminalResponse = false;
         foreach (var responseHex in read.ResponseHex)
         {
-            if (terminalPositive)
+            if (terminalResponse)
             {
                 return "A PDU followed the terminal diagnostic response.";
             }
@@ -583,7 +583,7 @@ internal static partial class PduApiSessionProbe
                     return "Malformed or mismatched negative response.";
                 }
 
-                terminalPositive = response[2] != 0x78;
+                terminalResponse = response[2] != 0x78;
                 continue;
             }
 
@@ -599,7 +599,7 @@ internal static partial class PduApiSessionProbe
                     return exactError;
                 }
 
-                terminalPositive = true;
+                terminalResponse = true;
                 continue;
             }
 
@@ -612,7 +612,7 @@ internal static partial class PduApiSessionProbe
                     return diagnosticError;
                 }
 
-                terminalPositive = true;
+                terminalResponse = true;
                 continue;
             }
 
@@ -638,10 +638,10 @@ internal static partial class PduApiSessionProbe
                 return "The positive response does not match this request.";
             }
 
-            terminalPositive = true;
+            terminalResponse = true;
         }
 
-        return terminalPositive
+        return terminalResponse
             ? null
             : "The exchange ended with response-pending and no terminal response.";
     }

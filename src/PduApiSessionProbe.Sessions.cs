@@ -73,12 +73,12 @@ internal static partial class PduApiSessionProbe
             // 11-bit CAN identifier must remain an 11-bit identifier; promoting
             // either side would open the wrong bus or an out-of-range extended
             // identifier while still presenting one physical flow pair.
-            var request11 = requestCanId <= PduMax29BitCanId
+            var requestIdInRange = requestCanId <= PduMax29BitCanId
                 && requestCanId != 0;
-            var response11 = responseCanId <= PduMax29BitCanId
+            var responseIdInRange = responseCanId <= PduMax29BitCanId
                 && responseCanId != 0;
-            if (!request11
-                || !response11
+            if (!requestIdInRange
+                || !responseIdInRange
                 || requestCanId == responseCanId
                 || (requestCanId <= 0x7FF) != (responseCanId <= 0x7FF))
             {
@@ -431,7 +431,7 @@ internal static partial class PduApiSessionProbe
     internal static async Task<AdapterSessionCloseResponse> CloseAdapterSessionAsync(string id)
     {
         ModuleConnectionSession[] sessions;
-        bool session;
+        bool adapterInUse;
         SharedModuleAdapter adapter;
         lock (AdapterGate)
         {
@@ -457,9 +457,9 @@ internal static partial class PduApiSessionProbe
         {
             adapter.Leases.Remove(id);
             adapter.ClosingLeases.Remove(id);
-            session = !adapter.RetireIfUnused();
+            adapterInUse = !adapter.RetireIfUnused();
         }
-        return session
+        return adapterInUse
             ? new AdapterSessionCloseResponse(id, true, true, null, null, null)
             : (await adapter.Closed.Task) with { AdapterSessionId = id };
     }
@@ -508,7 +508,7 @@ internal static partial class PduApiSessionProbe
         PduRuntime runtime,
         ActiveVciSelectionStatus? activeVci)
     {
-        var module = IntPtr.Zero;
+        var library = IntPtr.Zero;
         var dllDirectorySet = false;
         var apiConstructed = false;
         PduApiDelegates? api = null;
@@ -523,8 +523,8 @@ internal static partial class PduApiSessionProbe
                 dllDirectorySet = SetDllDirectory(directory);
             }
 
-            module = NativeLibrary.Load(runtime.LibraryPath);
-            api = PduApiDelegates.Create(module);
+            library = NativeLibrary.Load(runtime.LibraryPath);
+            api = PduApiDelegates.Create(library);
             var catalog = MdfCatalog.Load(runtime.ModuleDescriptionPath);
 
             var construct = ToCallResult(api.Construct(IntPtr.Zero, IntPtr.Zero));
@@ -543,13 +543,13 @@ internal static partial class PduApiSessionProbe
             }
             apiConstructed = true;
 
-            var selected = FindFirstVas6154Module(api, catalog, activeVci, out var moduleList);
+            var selected = FindFirstVas6154Module(api, catalog, activeVci, out var getModuleIds);
             if (selected is null)
             {
                 return BuildVehicleMonitor("vci_module_unavailable", runtime.ShortName, null, null, null,
-                    moduleList.Succeeded
+                    getModuleIds.Succeeded
                         ? "No VAS6154/VNCI module matched the active VCI selection."
-                        : "PDUGetModuleIds failed: " + moduleList.Name + ".");
+                        : "PDUGetModuleIds failed: " + getModuleIds.Name + ".");
             }
             moduleHandle = selected.Value.ModuleHandle;
 
@@ -562,7 +562,7 @@ internal static partial class PduApiSessionProbe
             moduleConnected = true;
 
             var status = ProbeModuleStatus(api, moduleHandle);
-            var blueStatus = BuildVehiclePduStatus(status);
+            var pduStatus = BuildVehiclePduStatus(status);
             var voltage = ReadBatteryVoltage(api, moduleHandle, runtime.ShortName + " PDUIoCtl(PDU_IOCTL_READ_VBATT)")
                 ?? BuildVehicleVoltage(status, runtime.ShortName + " PDUGetStatus(module after connect)");
             var ignition = ReadIgnitionSenseState(
@@ -572,7 +572,7 @@ internal static partial class PduApiSessionProbe
             return BuildVehicleMonitor(
                 voltage is not null ? "voltage_present" : ignition is not null ? "ignition_status_present" : "vehicle_monitor_unavailable",
                 voltage?.Source ?? runtime.ShortName + " PDUGetStatus(module after connect)",
-                blueStatus,
+                pduStatus,
                 voltage,
                 ignition,
                 voltage is null && ignition is null
@@ -593,9 +593,9 @@ internal static partial class PduApiSessionProbe
             {
                 api.Destruct();
             }
-            if (module != IntPtr.Zero)
+            if (library != IntPtr.Zero)
             {
-                NativeLibrary.Free(module);
+                NativeLibrary.Free(library);
             }
             if (dllDirectorySet)
             {

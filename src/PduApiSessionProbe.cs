@@ -602,10 +602,10 @@ internal static partial class PduApiSessionProbe
                 Check("CP_DoIPLogicalTesterAddress", target.LogicalTesterAddress!.Value);
             }
 
-            if (link.Request.P2Max is { } open)
+            if (link.Request.P2Max is { } p2Max)
             {
                 Check("CP_ModifyTiming", 0x01);
-                Check("CP_P2Max", open);
+                Check("CP_P2Max", p2Max);
                 Check("CP_P2Star", link.Request.P2Star!.Value);
             }
 

@@ -41,7 +41,7 @@ public static class ConnectorModuleUdsContract
             EcuReset => bytes.Length == 2 && bytes[1] is >= 1 and <= 5,
             CommunicationControl => bytes.Length == 3 && bytes[1] <= 3 && (bytes[2] & 0x0F) is >= 1 and <= 3,
             ControlDtcSetting => bytes.Length == 2 && bytes[1] is >= 1 and <= 2,
-            ReadMemoryByAddress => AddressSize(bytes, 2, out _, out var r) && r <= 4095,
+            ReadMemoryByAddress => AddressSize(bytes, 2, out _, out var size) && size <= 4095,
             WriteMemoryByAddress => MemoryWrite(bytes),
             RequestDownload => AddressSize(bytes, 3, out _, out _),
             TransferData => bytes.Length >= 3,
