@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 sealed record ConnectorVciAuditOpenedAdapter(
     DateTimeOffset OpenedAt,
     string Source,

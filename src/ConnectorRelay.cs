@@ -1,15 +1,6 @@
-using System.Collections.Concurrent;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Net.Http;
-using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Windows.Forms;
-using System.Xml.Linq;
-using Microsoft.AspNetCore.Cors.Infrastructure;
 
 internal sealed class ConnectorRelay : IAsyncDisposable
 {

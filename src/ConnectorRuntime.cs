@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Http.Features;
-
 static class ConnectorListenUrls
 {
     internal const string Default = "http://127.0.0.1:55154";

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 /// <summary>
 /// Diagnostic target definition that can be referenced by VDCore-generated instructions.
 /// </summary>

@@ -1,7 +1,3 @@
-using System;
-using System.Linq;
-using System.Threading;
-
 internal sealed class ConnectorTrayIcon : IDisposable
 {
     private readonly Microsoft.Extensions.Hosting.IHostApplicationLifetime lifetime;

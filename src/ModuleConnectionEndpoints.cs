@@ -1,9 +1,4 @@
-using System.Net.Http.Json;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text.Json;
 using static Microsoft.AspNetCore.Http.Results;
-using ObdeTra.Protocol;
 
 static class ModuleConnectionEndpoints
 {

@@ -1,5 +1,3 @@
-using System.Linq;
-
 internal static partial class PduApiSessionProbe
 {
     private const string NativePrimitiveDeadlineError = "The native primitive did not finish before its deadline.";

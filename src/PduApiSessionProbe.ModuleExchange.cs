@@ -1,10 +1,5 @@
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Runtime.InteropServices.Marshalling;
-using System.Security.Cryptography;
 using System.Buffers;
-using System.Buffers.Binary;
-using System.Threading.Channels;
 
 internal static partial class PduApiSessionProbe
 {

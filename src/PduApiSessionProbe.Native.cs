@@ -1,7 +1,5 @@
-using System.Buffers.Binary;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using VdConnectBackend;
 
 internal static partial class PduApiSessionProbe
 {

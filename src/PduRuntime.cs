@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 sealed record CapabilitySummary(bool Uds, bool DoIp, bool CanFd, bool J2534, bool VnciManager);
 sealed record ModuleDescription(
     string FileVersion,

@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 internal sealed record PduVehicleIdentityTargetProbe(
     string DiagnosticAddress,
     string Name,

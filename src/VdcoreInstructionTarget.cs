@@ -1,16 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
-using System.IO.Compression;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Encodings.Web;
-using System.Text.Json;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Http.Timeouts;
-using Microsoft.AspNetCore.Cors.Infrastructure;
-using System.Threading.Channels;
-using System.Windows.Forms;
-
 internal sealed record ConnectorStatus(
     string Service,
     string Version,

@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 internal sealed record VdcorePduExecutionTrace(
     DateTimeOffset StartedAt,
     DateTimeOffset FinishedAt,

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-
 internal sealed record VdcoreSessionExecuteResponse(
     bool Ok,
     string Status,

@@ -1,5 +1,3 @@
-using System;
-
 internal sealed record VehicleMonitor(
 	DateTimeOffset Timestamp,
 	string Status,

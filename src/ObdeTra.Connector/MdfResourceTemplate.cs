@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace ObdeTra.Connector;
 
 internal sealed record MdfResourceTemplate(

@@ -1,5 +1,3 @@
-using ObdeTra.Vdcore.Instructions;
-
 namespace ObdeTra.Connector;
 
 internal sealed record ModuleConnectionOpenRequest(

@@ -1,5 +1,3 @@
-using System;
-
 namespace ObdeTra.Connector;
 
 internal sealed class ModuleConnectionOpenException : InvalidOperationException

@@ -1,6 +1,3 @@
-using System.Net.Http.Json;
-using System.Text.Json;
-
 namespace ObdeTra.Connector;
 
 internal sealed record PduApiCallResult(

@@ -1,10 +1,3 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Channels;
-using Microsoft.AspNetCore.Http.Extensions;
-
 namespace ObdeTra.Connector;
 
 internal sealed record PduUniqueRespTableParamChange(

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using VdConnectBackend;
 
 namespace VdConnectBackend;
 

@@ -1,8 +1,3 @@
-using System.Collections.Concurrent;
-using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc;
-using Microsoft.Extensions.Configuration;
-
 namespace ConsoleTuner.Connector.Controllers;
 
 internal sealed record PduGatewayInstalledModule(

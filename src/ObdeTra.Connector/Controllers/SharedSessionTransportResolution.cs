@@ -1,10 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.Text.Json;
-using Microsoft.AspNetCore.Mvc;
-using ObdeTra.Connector.Services;
-
 namespace ObdeTra.Connector.Controllers;
 
 /// <summary>
