@@ -59,8 +59,8 @@ internal sealed class ConnectorRelay : IAsyncDisposable
         {
             schemaVersion = "vdcore.connector-relay/1",
             connectionId,
-            installationId = installationId,
-            installationIdentityIssue = installationIdentityIssue,
+            installationId,
+            installationIdentityIssue,
             key = Convert.ToBase64String(keyBytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'),
             endpoint,
             holderSeconds = 60

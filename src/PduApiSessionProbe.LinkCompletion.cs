@@ -269,7 +269,7 @@ internal static partial class PduApiSessionProbe
     private readonly record struct PduFlagDataNative(uint NumFlagBytes, nint FlagData);
 
     [StructLayout(LayoutKind.Sequential)]
-    private readonly partial record struct PduExpectedResponseSpec(
+    private readonly record struct PduExpectedResponseSpec(
         uint ResponseType,
         uint AcceptanceId,
         IReadOnlyList<byte> Mask,

@@ -2,7 +2,7 @@ internal static partial class PduApiSessionProbe
 {
     private const string NativePrimitiveDeadlineError = "The native primitive did not finish before its deadline.";
 
-    private static PduApiSessionProbe.SharedModuleAdapter sharedModuleAdapter;
+    private static SharedModuleAdapter sharedModuleAdapter;
 
     private const uint PduIoCtlReadVbatt = 5;
 
@@ -74,14 +74,14 @@ internal static partial class PduApiSessionProbe
     private static PduVehicleIdentityTarget BuildVdcorePduTarget(VdcoreInstructionTarget target)
     {
         bool routeIsRequired = !string.IsNullOrWhiteSpace(target.DiagnosticAddress);
-        uint? targetAddress = target.TargetAddress ?? PduApiSessionProbe.FlexibleUInt16(target.TargetAddressHex);
-        uint? testerAddress = target.TesterAddress ?? PduApiSessionProbe.FlexibleUInt16(target.TesterAddressHex);
-        uint? logicalEcuAddress = target.LogicalEcuAddress ?? PduApiSessionProbe.FlexibleUInt16(target.LogicalEcuAddressHex);
-        string diagnosticAddress = PduApiSessionProbe.NormalizeVdcoreDiagnosticAddress(target.DiagnosticAddress)
-            ?? PduApiSessionProbe.NormalizeVdcoreDiagnosticAddress(target.TargetId)
+        uint? targetAddress = target.TargetAddress ?? FlexibleUInt16(target.TargetAddressHex);
+        uint? testerAddress = target.TesterAddress ?? FlexibleUInt16(target.TesterAddressHex);
+        uint? logicalEcuAddress = target.LogicalEcuAddress ?? FlexibleUInt16(target.LogicalEcuAddressHex);
+        string diagnosticAddress = NormalizeVdcoreDiagnosticAddress(target.DiagnosticAddress)
+            ?? NormalizeVdcoreDiagnosticAddress(target.TargetId)
             ?? targetAddress?.ToString("X2", System.Globalization.CultureInfo.InvariantCulture)
             ?? logicalEcuAddress?.ToString("X4", System.Globalization.CultureInfo.InvariantCulture)
-            ?? PduApiSessionProbe.RouteUniqueResponseIdentifier(target);
+            ?? RouteUniqueResponseIdentifier(target);
         if (diagnosticAddress == null)
         {
             throw new System.InvalidOperationException(
@@ -109,11 +109,11 @@ internal static partial class PduApiSessionProbe
             targetAddress,
             testerAddress,
             logicalEcuAddress
-                ?? PduApiSessionProbe.FlexibleUInt16(target.DiagnosticAddress)
-                ?? PduApiSessionProbe.FlexibleUInt16(target.TargetId),
-            target.LogicalTesterAddress ?? PduApiSessionProbe.FlexibleUInt16(target.LogicalTesterAddressHex),
-            target.LogicalGatewayAddress ?? PduApiSessionProbe.FlexibleUInt16(target.LogicalGatewayAddressHex),
-            target.LogicalFunctionalAddress ?? PduApiSessionProbe.FlexibleUInt16(target.LogicalFunctionalAddressHex));
+                ?? FlexibleUInt16(target.DiagnosticAddress)
+                ?? FlexibleUInt16(target.TargetId),
+            target.LogicalTesterAddress ?? FlexibleUInt16(target.LogicalTesterAddressHex),
+            target.LogicalGatewayAddress ?? FlexibleUInt16(target.LogicalGatewayAddressHex),
+            target.LogicalFunctionalAddress ?? FlexibleUInt16(target.LogicalFunctionalAddressHex));
     }
 
     private static string RouteUniqueResponseIdentifier(VdcoreInstructionTarget target)
@@ -533,13 +533,13 @@ internal static partial class PduApiSessionProbe
                 allocated.Add(requestPointer);
             }
 
-            if ((expectedResponses.Count > 0 || requestBytes.Count > 0))
+            if (expectedResponses.Count > 0 || requestBytes.Count > 0)
             {
                 flagDataPointer = AllocBytes(new byte[] { 0, 0, 0, 0 });
                 allocated.Add(flagDataPointer);
             }
 
-            if ((expectedResponses.Count > 0 || requestBytes.Count > 0))
+            if (expectedResponses.Count > 0 || requestBytes.Count > 0)
             {
                 if (expectedResponses.Count > 0)
                 {

@@ -582,7 +582,6 @@ internal static partial class PduApiSessionProbe
                 continue;
             }
 
-            int positiveLength;
             if (expectedPrefix is not null)
             {
                 var exactError = ObdeTra.Protocol.ConnectorModuleExactContract.ValidatePositiveResponse(
@@ -611,7 +610,7 @@ internal static partial class PduApiSessionProbe
                 continue;
             }
 
-            positiveLength = request[0] switch
+            var positiveLength = request[0] switch
             {
                 0x22 or 0x2E => 3,
                 0x31 => 4,

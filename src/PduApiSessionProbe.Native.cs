@@ -3,27 +3,6 @@ using System.Runtime.InteropServices;
 
 internal static partial class PduApiSessionProbe
 {
-    private readonly partial record struct PduExpectedResponseSpec : IEquatable<PduExpectedResponseSpec>
-    {
-        public bool Equals(PduExpectedResponseSpec other) =>
-            EqualityComparer<uint>.Default.Equals(ResponseType, other.ResponseType)
-            && EqualityComparer<uint>.Default.Equals(AcceptanceId, other.AcceptanceId)
-            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(Mask, other.Mask)
-            && EqualityComparer<IReadOnlyList<byte>>.Default.Equals(Pattern, other.Pattern);
-
-        public void Deconstruct(
-            out uint ResponseType,
-            out uint AcceptanceId,
-            out IReadOnlyList<byte> Mask,
-            out IReadOnlyList<byte> Pattern)
-        {
-            ResponseType = this.ResponseType;
-            AcceptanceId = this.AcceptanceId;
-            Mask = this.Mask;
-            Pattern = this.Pattern;
-        }
-    }
-
     private readonly record struct PduExpectedResponseDataNative(
         uint ResponseType,
         uint AcceptanceId,

@@ -280,8 +280,7 @@ internal static partial class PduApiSessionProbe
             resourcePointer = Marshal.AllocHGlobal(Marshal.SizeOf<PduResourceDataNative>());
             Marshal.StructureToPtr(resource, resourcePointer, false);
 
-            var result = api.GetResourceIds(moduleHandle, resourcePointer, out resourceList);
-            var call = ToCallResult(result);
+            var call = ToCallResult(api.GetResourceIds(moduleHandle, resourcePointer, out resourceList));
             var matches = call.Succeeded && resourceList != IntPtr.Zero
                 ? ReadResourceMatches(resourceList, catalog)
                 : Array.Empty<PduResourceMatch>();
@@ -332,11 +331,11 @@ internal static partial class PduApiSessionProbe
         var list = Marshal.PtrToStructure<PduResourceIdItemNative>(resourceListPointer);
         var entrySize = Marshal.SizeOf<PduResourceIdItemDataNative>();
         var matches = new List<PduResourceMatch>();
-        for (var moduleIndex = 0; moduleIndex < (long)list.NumModules; moduleIndex++)
+        for (var moduleIndex = 0; moduleIndex < list.NumModules; moduleIndex++)
         {
             var moduleData = Marshal.PtrToStructure<PduResourceIdItemDataNative>(
                 IntPtr.Add(list.ResourceIdDataArray, moduleIndex * entrySize));
-            for (var idIndex = 0; idIndex < (long)moduleData.NumIds; idIndex++)
+            for (var idIndex = 0; idIndex < moduleData.NumIds; idIndex++)
             {
                 var raw = Marshal.ReadInt32(IntPtr.Add(moduleData.ResourceIdArray, idIndex * 4));
                 var resourceId = unchecked((uint)raw);

@@ -274,9 +274,9 @@ static partial class PduApiSessionProbe
                     .ToArray();
                 foreach (var parameter in link.Parameters)
                 {
-                    if (parameter.Get is { Succeeded: false } read)
+                    if (parameter.Get is { Succeeded: false })
                         RequireNativeOpenCall(parameter.Get, parameter.ParamName);
-                    if (parameter.Set is { Succeeded: false } write)
+                    if (parameter.Set is { Succeeded: false })
                         RequireNativeOpenCall(parameter.Set, parameter.ParamName);
                     if (!String.IsNullOrWhiteSpace(parameter.Error))
                         throw new ModuleConnectionOpenException(
@@ -289,9 +289,9 @@ static partial class PduApiSessionProbe
                 if (link.ResponseTable.Set?.Succeeded != true ||
                     !String.IsNullOrWhiteSpace(link.ResponseTable.Error))
                 {
-                    if (link.ResponseTable.Get is { Succeeded: false } read)
+                    if (link.ResponseTable.Get is { Succeeded: false })
                         RequireNativeOpenCall(link.ResponseTable.Get, "PDUGetUniqueRespIdTable");
-                    if (link.ResponseTable.Set is { Succeeded: false } write)
+                    if (link.ResponseTable.Set is { Succeeded: false })
                         RequireNativeOpenCall(link.ResponseTable.Set, "PDUSetUniqueRespIdTable");
                     throw new ModuleConnectionOpenException(
                         link.ResponseTable.Error ??

@@ -3,10 +3,6 @@ using System.Text.Json.Serialization;
 
 internal class Program
 {
-    public Program()
-    {
-    }
-
     static async Task Main(string[] args)
     {
         var builder = WebApplication.CreateBuilder(args);
