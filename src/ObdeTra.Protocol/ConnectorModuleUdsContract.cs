@@ -85,4 +85,3 @@ public static class ConnectorModuleUdsContract
     }
 }
 }
-internal static class ThisAssembly { public const string Version = "0.1.2"; }
