@@ -139,7 +139,7 @@ internal static class PduApiTransportProfiles
             return true;
         }
 
-        if (MentionsObd(combined) || protocol is "obdcan" or "iso15031can" or "obd")
+        if (MentionsObd(combined) || diagnosticStandard == "obd" || protocol is "obdcan" or "iso15031can" or "obd")
         {
             if (MentionsKLine(combined) || protocol == "obdkline")
             {

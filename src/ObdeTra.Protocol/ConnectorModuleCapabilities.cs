@@ -79,14 +79,18 @@ public sealed class ConnectorModuleCapabilities
         var expected = Current(legacy);
         if (element.ValueKind != JsonValueKind.Object ||
             !element.TryGetProperty("contractVersion", out var version) ||
+            version.ValueKind != JsonValueKind.Number ||
             !version.TryGetInt32(out var parsedVersion) ||
             parsedVersion != expected.ContractVersion ||
             !element.TryGetProperty("protocolFamily", out var family) ||
+            family.ValueKind != JsonValueKind.String ||
             family.GetString() != expected.ProtocolFamily ||
             !element.TryGetProperty("maximumRequestBytes", out var request) ||
+            request.ValueKind != JsonValueKind.Number ||
             !request.TryGetInt32(out var requestLimit) ||
             requestLimit != ConnectorModuleExactContract.MaximumPduBytes ||
             !element.TryGetProperty("maximumResponseBytes", out var response) ||
+            response.ValueKind != JsonValueKind.Number ||
             !response.TryGetInt32(out var responseLimit) ||
             responseLimit != ConnectorModuleExactContract.MaximumPduBytes ||
             !element.TryGetProperty("services", out var services) ||
@@ -96,7 +100,7 @@ public sealed class ConnectorModuleCapabilities
         var parsed = new List<byte>();
         foreach (var item in services.EnumerateArray())
         {
-            if (!item.TryGetByte(out var payload) || !expected.Supports(payload) ||
+            if (item.ValueKind != JsonValueKind.Number || !item.TryGetByte(out var payload) || !expected.Supports(payload) ||
                 parsed.Contains(payload))
                 throw new InvalidDataException("The connector advertised an unknown or duplicate diagnostic service.");
             parsed.Add(payload);

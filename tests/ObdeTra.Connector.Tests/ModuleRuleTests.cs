@@ -22,6 +22,13 @@ public sealed class ModuleRuleTests
         Assert.Equal((family, physical), (profile.TransportFamily, profile.PhysicalLayerStandard));
     }
 
+    [Fact]
+    public void ABareObdDiagnosticStandardResolvesToObdCan()
+    {
+        Assert.True(PduApiTransportProfiles.TryResolve(new VdcoreInstructionTransport(null, null, null, "OBD", null), out var profile, out _));
+        Assert.Equal("obd_can", profile.TransportFamily);
+    }
+
     [Theory]
     [InlineData("uds_can", "DoIP", null, "conflicts")]
     [InlineData("doip", null, "ISO 9141-2", "conflicts")]
@@ -160,5 +167,7 @@ public sealed class ModuleRuleTests
         Assert.Throws<InvalidDataException>(() => ConnectorModuleCapabilities.ReadOpenReply(Reply(3, 0x22), false));
         Assert.Throws<InvalidDataException>(() => ConnectorModuleCapabilities.ReadOpenReply(Reply(2, 0x22, 0x22), false));
         Assert.Throws<InvalidDataException>(() => ConnectorModuleCapabilities.ReadOpenReply(Reply(2, 0x1A), false));
+        foreach (var malformed in new[] { """{"contractVersion":"2"}""", """{"contractVersion":2,"protocolFamily":2}""", """{"contractVersion":2,"protocolFamily":{}}""" })
+            Assert.Throws<InvalidDataException>(() => ConnectorModuleCapabilities.ReadOpenReply(JsonDocument.Parse($$"""{"capabilities":{{malformed}}}""").RootElement, false));
     }
 }
